@@ -117,7 +117,7 @@ namespace tools.dhtmlx
 
                     // Paging happens only for MySQL; other providers get every matching row in one
                     // response.
-                    if (DBConnection.DefaultProviderName == DBProviders.MySQL) 
+                    if (DBConnection.DefaultProviderName == DBConnection.ProviderName.MySql) 
                         sqlCommand += " LIMIT " + pos + ",500";
                 }
                 else
