@@ -22,5 +22,4 @@ CREATE USER IF NOT EXISTS 'tools'@'localhost' IDENTIFIED BY 'tools';
 GRANT ALL ON tools_test.* TO 'tools'@'localhost';
 SQL
 
-export MONO_IOMAP=all
 dotnet test tests/tools.Tests.csproj

@@ -190,9 +190,9 @@ namespace MySQLDB {
                     i++;
                 else {
                     if (_pi.PropertyType == typeof(System.DateTime)) {
-                        if (((System.DateTime)_pi.GetValue(this, null)).Year == 1) continue;
+                        if (((System.DateTime)_pi.GetValue(this, null)).Year == 1) { i++; continue; }
                     }
-                    if (first) { first = false; sb.Append("'" + _pi.GetRawConstantValue().ToString() + "'"); } else { sb.Append(",'" + _pi.GetRawConstantValue().ToString() + "'"); }
+                    if (first) { first = false; sb.Append("'" + _pi.GetValue(this, null).ToString() + "'"); } else { sb.Append(",'" + _pi.GetValue(this, null).ToString() + "'"); }
                     i++;
                 }
             }

@@ -213,8 +213,9 @@ namespace tools
             {
                 StringBuilder retValue = new StringBuilder();
                 bool comma = true;
-                string arroba = addArroba ? "@" : "[";
-                string cxarroba = addArroba ? "" : "]";
+                bool mySql = dbProviderName == DBConnection.ProviderName.MySql;
+                string arroba = addArroba ? "@" : (mySql ? "`" : "[");
+                string cxarroba = addArroba ? "" : (mySql ? "`" : "]");
                 int c = 0;
                 foreach (PropertyInfo p in __m_pi)
                 {
@@ -254,11 +255,11 @@ namespace tools
                     if (comma)
                     {
                         comma = false;
-                        retValue.Append("'" + p.GetRawConstantValue().ToString() + "'");
+                        retValue.Append("'" + p.GetValue(this, null).ToString() + "'");
                     }
                     else
                     {
-                        retValue.Append(",'" + p.GetRawConstantValue().ToString() + "'");
+                        retValue.Append(",'" + p.GetValue(this, null).ToString() + "'");
                     }
                     c++;
                 }
