@@ -1,0 +1,153 @@
+using System;
+using System.Collections;
+using System.Threading;
+using System.Threading.Tasks;
+using AMI;
+using Stubs;
+using Xunit;
+
+namespace tools.Tests
+{
+    public class AmiTests
+    {
+        static AMConsole Console(AmiServer server, string secret, bool insertSippers)
+        {
+            return new AMConsole(
+                new AMConsole.Config { InsertSippers = insertSippers, Username = "admin", Secret = secret },
+                new ClientTcp.Configuration { Server = "localhost", ServerPort = server.Port });
+        }
+
+        static bool Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100; i++) { if (condition()) return true; Thread.Sleep(100); }
+            return condition();
+        }
+
+        static void DisposeInTime(AMConsole console)
+        {
+            Assert.True(Task.Run(() => console.Dispose()).Wait(15000), "Dispose did not end the threads");
+        }
+
+        static AmiServer.Peer Peer(long number, bool reachable, int status = 0)
+        {
+            return new AmiServer.Peer { Number = number, IPaddress = "127.0.0." + (number % 100), Reachable = reachable, Status = status };
+        }
+
+        [Fact]
+        public void Follows_extension_states_through_a_call()
+        {
+            using (AmiServer server = new AmiServer(new[] { Peer(201, true), Peer(202, true), Peer(203, false), Peer(204, true, 8) }))
+            {
+                AMConsole console = Console(server, "secret", true);
+                console.Start();
+                Assert.True(Until(() => console.GetFSMState() == AMConsole.State.Standby));
+                Assert.True(Until(() => ExtensionTable.Get(204) != null && ExtensionTable.Get(204).state == Extension.State.Ringing));
+
+                Assert.Equal("127.0.0.1", ExtensionTable.Get(201).ipaddress);
+                Assert.Equal(Extension.State.Idle, ExtensionTable.Get(202).state);
+                Assert.False(ExtensionTable.Get(203).IsOK);
+                Assert.Equal(Extension.State.Unknown, ExtensionTable.Get(203).state);
+                lock (server.Received)
+                {
+                    Assert.Contains(server.Received, p => p.Contains("Action: ExtensionState") && p.Contains("Exten: 201"));
+                    Assert.DoesNotContain(server.Received, p => p.Contains("Action: ExtensionState") && p.Contains("Exten: 203"));
+                }
+
+                AMAction originate = new AMAction("Originate");
+                originate["Channel"] = "SIP/201";
+                originate["Exten"] = "202";
+                Assert.True(console.SendAction(originate));
+                Assert.True(Until(() => ExtensionTable.Get(201).state == Extension.State.Up && ExtensionTable.Get(202).state == Extension.State.Up));
+                Assert.Equal(202, ExtensionTable.Get(201).peerExtension);
+                Assert.Equal(201, ExtensionTable.Get(202).peerExtension);
+
+                AMAction hangup = new AMAction("Hangup");
+                hangup["Channel"] = "SIP/202";
+                Assert.True(console.SendAction(hangup));
+                Assert.True(Until(() => ExtensionTable.Get(201).state == Extension.State.Idle && ExtensionTable.Get(202).state == Extension.State.Idle));
+                Assert.Equal(0, ExtensionTable.Get(201).peerExtension);
+
+                DisposeInTime(console);
+            }
+        }
+
+        [Fact]
+        public void SendAction_only_in_standby_and_reaches_the_server()
+        {
+            using (AmiServer server = new AmiServer(new AmiServer.Peer[0]))
+            {
+                AMConsole console = Console(server, "secret", false);
+                AMAction ping = new AMAction("Ping");
+                ping["ActionID"] = "77";
+                Assert.False(console.SendAction(ping));
+
+                console.Start();
+                Assert.True(Until(() => console.GetFSMState() == AMConsole.State.Standby));
+                Assert.True(console.SendAction(ping));
+                Assert.True(Until(() => { lock (server.Received) return server.Received.Exists(p => p == "Action: Ping\r\nActionID: 77\r\n"); }));
+                DisposeInTime(console);
+            }
+        }
+
+        [Fact]
+        public void Wrong_secret_stays_in_login()
+        {
+            using (AmiServer server = new AmiServer(new[] { Peer(301, true) }))
+            {
+                AMConsole console = Console(server, "wrong", true);
+                console.Start();
+                Assert.True(Until(() => { lock (server.Received) return server.Received.Count >= 2; }));
+                Assert.Equal(AMConsole.State.Login, console.GetFSMState());
+                Assert.Null(ExtensionTable.Get(301));
+                DisposeInTime(console);
+            }
+        }
+
+        [Fact]
+        public void Parsing_rules()
+        {
+            AMEvent ev = AMEvent.parse("Event: Hangup\r\nChannel: SIP/201-0000a1\r\nTime: 10:20\r\n");
+            Assert.Equal(AMEvent.Name.Hangup, ev.name);
+            Assert.Equal(201, ev.Extension);
+            Assert.Null(ev["Time"]);
+            Assert.Null(AMEvent.parse("Response: Success\r\nEvent: Hangup\r\n"));
+            Assert.Null(AMEvent.parse("Event: NoSuchEvent\r\n"));
+
+            Assert.Equal(201, AMEvent.GetExtension("SIP/201-0000a1"));
+            Assert.Equal(300, AMEvent.GetExtension("Local/300@ctx"));
+            Assert.Equal(-1, AMEvent.GetExtension("SIP/trunk"));
+
+            Hashtable pdu = AMConsole.AMParsePDU("Exten: 100\r\nStatus: 1\r\nBad line\r\n");
+            Assert.Equal("100", pdu["Exten"]);
+            Assert.Equal("1", pdu["Status"]);
+            Assert.Equal(2, pdu.Count);
+        }
+
+        [Fact]
+        public void Extension_dispatch_rules_and_table()
+        {
+            Extension ext = new Extension { ipaddress = "127.0.0.9" };
+            ext.DispatchEvent(Extension.Status.InUse);
+            Assert.Equal(Extension.State.Idle, ext.state);
+            ext.DispatchEvent(Extension.Status.Ringing);
+            ext.DispatchEvent(Extension.Status.Busy);
+            Assert.Equal(Extension.State.Ringing, ext.state);
+            ext.DispatchEvent(Extension.Status.Unavailable);
+            ext.DispatchEvent(Extension.Status.Unavailable);
+            Assert.Equal("*127.0.0.9", ext.ipaddress);
+
+            ext.DispatchEvent("Registered");
+            Assert.Equal(Extension.State.Idle, ext.state);
+            ext.DispatchEvent("Up");
+            ext.DispatchEvent("Reachable");
+            Assert.Equal(Extension.State.Up, ext.state);
+            ext.DispatchEvent("Hangup");
+            Assert.Equal(Extension.State.Idle, ext.state);
+
+            Extension first = ExtensionTable.Add(901);
+            Assert.Same(first, ExtensionTable.Add(901));
+            ExtensionTable.Remove(901);
+            Assert.Null(ExtensionTable.Get(901));
+        }
+    }
+}
