@@ -22,4 +22,7 @@ CREATE USER IF NOT EXISTS 'tools'@'localhost' IDENTIFIED BY 'tools';
 GRANT ALL ON tools_test.* TO 'tools'@'localhost';
 SQL
 
-dotnet test tests/tools.Tests.csproj
+# The stand-in modem's ioctl shim (stubs/ptyshim.c) must be preloaded in the test process.
+mkdir -p stubs/bin
+gcc -shared -fPIC -O2 -o stubs/bin/ptyshim.so stubs/ptyshim.c -ldl
+LD_PRELOAD="$PWD/stubs/bin/ptyshim.so" dotnet test tests/tools.Tests.csproj

@@ -144,7 +144,7 @@ namespace tools {
                 // wait a bit and get the response
                 try {
                     Thread.Sleep(waitTime);
-                    string resp = Port.ReadExisting();
+                    string resp = ReadExisting(Port);
                     if (String.IsNullOrEmpty(resp)) return String.Empty;
                     return resp;
                 }
@@ -168,7 +168,7 @@ namespace tools {
                     Thread.Sleep(waitTime);
                     try
                     {
-                        string str = Port.ReadExisting();
+                        string str = ReadExisting(Port);
                         if (string.IsNullOrEmpty(str)) { break; }
                         concat.Append(str);
                     }
@@ -180,6 +180,14 @@ namespace tools {
             catch (System.InvalidOperationException) { }
             catch (Exception) { }
             return String.Empty;
+        }
+
+        /// <summary>
+        /// What has arrived, or an empty string at once when nothing has: Mono's ReadExisting
+        /// waits ReadTimeout for data and then throws TimeoutException.
+        /// </summary>
+        static string ReadExisting(SerialPort port) {
+            return port.BytesToRead > 0 ? port.ReadExisting() : String.Empty;
         }
 
         public string SetTextModeForSMS() {
@@ -228,7 +236,7 @@ namespace tools {
                         if (resp_modem.Contains("ERROR")) { break; }
                         timeout_100x--;
                         try { Thread.Sleep(1000); } catch (Exception) { }
-                        resp_modem = this.Port.ReadExisting();
+                        resp_modem = ReadExisting(Port);
                         if (resp_modem == null) { resp_modem = string.Empty; }
                     }
                 }
@@ -340,7 +348,7 @@ namespace tools {
                             return false;
                         }
 
-                        try { strBld.Append(port.ReadExisting()); }
+                        try { strBld.Append(ReadExisting(port)); }
                         catch (System.InvalidOperationException) {
                             presponse = "RX->InvalidOperationException(b)";
                             return false;
@@ -356,7 +364,7 @@ namespace tools {
                                 return false;
                             }
 
-                            try { str = port.ReadExisting(); }
+                            try { str = ReadExisting(port); }
                             catch (System.InvalidOperationException) {
                                 presponse = "RX->InvalidOperationException(b)";
                                 return false;
@@ -367,7 +375,7 @@ namespace tools {
                         }
                     }
                     else {
-                        try { strBld.Append(port.ReadExisting()); }
+                        try { strBld.Append(ReadExisting(port)); }
                         catch (System.InvalidOperationException) {
                             presponse = "RX->InvalidOperationException";
                             return false;
@@ -568,7 +576,7 @@ namespace tools {
                 StringBuilder strBld = new StringBuilder();
                 for (int i__x100 = 0; i__x100 < waitime; i__x100 += 100) {
                     Thread.Sleep(100);
-                    resp = this.Port.ReadExisting();
+                    resp = ReadExisting(Port);
                     if (resp.Contains("OK\r") || resp.Contains("OK\n")) return true;
                     strBld.Append(resp);
                 }

@@ -163,7 +163,6 @@ namespace tools
                             {
                             }
                         }
-                        rxlist.Clear();
                     }
                 }
                 catch (Exception)
@@ -210,6 +209,7 @@ namespace tools
                 if (rxlist.Count > 0)
                 {
                     m_modem.DeleteAllSMS();
+                    rxlist.Clear();
                 }
             }
 
