@@ -25,4 +25,4 @@ SQL
 # The stand-in modem's ioctl shim (stubs/ptyshim.c) must be preloaded in the test process.
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/ptyshim.so stubs/ptyshim.c -ldl
-LD_PRELOAD="$PWD/stubs/bin/ptyshim.so" dotnet test tests/tools.Tests.csproj
+LD_PRELOAD="$PWD/stubs/bin/ptyshim.so" timeout 1500 dotnet test tests/tools.Tests.csproj

@@ -30,6 +30,13 @@ namespace tools.Tests
                 m_stream.Write(data, 0, data.Length);
             }
 
+            /// <summary>Answers a send after a moment, as a phone does once the SMS is out.</summary>
+            public void Sent(string result)
+            {
+                Thread.Sleep(300);
+                Send("SENT|" + result);
+            }
+
             byte[] Read(int count)
             {
                 byte[] data = new byte[count];
@@ -99,12 +106,12 @@ namespace tools.Tests
 
                 Task<bool> ok = Task.Run(() => manager.Cell_sendSMS("111", "5551112222", "hola ñ", 5000));
                 Assert.Equal("5551112222|hola ñ", phone.ReadFrame());
-                phone.Send("SENT|OK");
+                phone.Sent("OK");
                 Assert.True(ok.Result);
 
                 Task<bool> fail = Task.Run(() => manager.Cell_sendSMS("111", "5551112222", "otra", 5000));
                 phone.ReadFrame();
-                phone.Send("SENT|FAIL");
+                phone.Sent("FAIL");
                 Assert.False(fail.Result);
 
                 Assert.False(manager.Cell_sendSMS("999", "5551112222", "nadie"));
@@ -152,14 +159,14 @@ namespace tools.Tests
 
                 Task<string> ask = Task.Run(() => manager.Queue_send2Vias("5559990000", "saldo?", 3000, 5000));
                 Assert.Equal("5559990000|saldo?", phone.ReadFrame());
-                phone.Send("SENT|OK");
+                phone.Sent("OK");
                 Thread.Sleep(500);
                 phone.Send("DATA|5559990000|saldo 10");
                 Assert.Equal("saldo 10", ask.Result);
 
                 Task<string> unanswered = Task.Run(() => manager.Queue_send2Vias("5559990001", "hola?", 1000, 1000));
                 phone.ReadFrame();
-                phone.Send("SENT|OK");
+                phone.Sent("OK");
                 Assert.Null(unanswered.Result);
             }
             manager.Stop();

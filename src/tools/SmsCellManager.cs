@@ -361,6 +361,7 @@ namespace tools
                     else
                     {
                         SendLog("rxBytes:" + rxedBytesCount);
+                        break;  // el celular cerró la conexión
                     }
 
 
