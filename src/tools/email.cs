@@ -130,9 +130,7 @@ namespace tools
                 NetworkCredential networkCredential = new System.Net.NetworkCredential(emailAccount.Split('@')[0], password);
                 SmtpClient smtpClient = new SmtpClient(smpt_server, smpt_port);
                 smtpClient.EnableSsl = enable_ssl;
-                // This must come before Credentials, since setting UseDefaultCredentials replaces
-                // the credentials already set. Any failure is reported only as false.
-                smtpClient.UseDefaultCredentials = true;
+                // Only the account's credentials are set; any failure is reported only as false.
                 smtpClient.Credentials = networkCredential;
                 smtpClient.Send(message);
             }
