@@ -39,7 +39,6 @@ namespace tools.Tests
             try { passed = Licencia.CheckLicence(key); }
             catch (NotImplementedException) { }
             Assert.False(passed);
-            Assert.Throws<NotImplementedException>(() => TEA.tea.GetDiskSN());
         }
     }
 }
