@@ -7,9 +7,8 @@ cd "$(dirname "$0")"
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v mariadbd >/dev/null || need+=(mariadb-server)
-command -v socat >/dev/null || need+=(socat)
 command -v gcc >/dev/null || need+=(gcc)
-python3 -c 'import aiosmtpd' 2>/dev/null || /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || need+=(python3-aiosmtpd)
+/usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null || need+=(python3-aiosmtpd)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
