@@ -18,8 +18,11 @@ namespace tools.Tests
 
                 Syslog.Syslog.Send(Syslog.Facility.Mail, Syslog.Level.Error, "disk full");
 
+                // Other tests running meanwhile log to the same place: pick this test's datagram.
                 IPEndPoint from = null;
-                Assert.Equal("<19>disk full", Encoding.UTF8.GetString(listener.Receive(ref from)));
+                string got;
+                do got = Encoding.UTF8.GetString(listener.Receive(ref from)); while (!got.EndsWith("disk full"));
+                Assert.Equal("<19>disk full", got);
             }
         }
     }
