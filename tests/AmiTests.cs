@@ -17,12 +17,6 @@ namespace tools.Tests
                 new ClientTcp.Configuration { Server = "localhost", ServerPort = server.Port });
         }
 
-        static bool Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100; i++) { if (condition()) return true; Thread.Sleep(100); }
-            return condition();
-        }
-
         static void DisposeInTime(AMConsole console)
         {
             Assert.True(Task.Run(() => console.Dispose()).Wait(15000), "Dispose did not end the threads");
@@ -40,8 +34,8 @@ namespace tools.Tests
             {
                 AMConsole console = Console(server, "secret", true);
                 console.Start();
-                Assert.True(Until(() => console.GetFSMState() == AMConsole.State.Standby));
-                Assert.True(Until(() => ExtensionTable.Get(204) != null && ExtensionTable.Get(204).state == Extension.State.Ringing));
+                Assert.True(Wait.Until(() => console.GetFSMState() == AMConsole.State.Standby));
+                Assert.True(Wait.Until(() => ExtensionTable.Get(204) != null && ExtensionTable.Get(204).state == Extension.State.Ringing));
 
                 Assert.Equal("127.0.0.1", ExtensionTable.Get(201).ipaddress);
                 Assert.Equal(Extension.State.Idle, ExtensionTable.Get(202).state);
@@ -57,14 +51,14 @@ namespace tools.Tests
                 originate["Channel"] = "SIP/201";
                 originate["Exten"] = "202";
                 Assert.True(console.SendAction(originate));
-                Assert.True(Until(() => ExtensionTable.Get(201).state == Extension.State.Up && ExtensionTable.Get(202).state == Extension.State.Up));
+                Assert.True(Wait.Until(() => ExtensionTable.Get(201).state == Extension.State.Up && ExtensionTable.Get(202).state == Extension.State.Up));
                 Assert.Equal(202, ExtensionTable.Get(201).peerExtension);
                 Assert.Equal(201, ExtensionTable.Get(202).peerExtension);
 
                 AMAction hangup = new AMAction("Hangup");
                 hangup["Channel"] = "SIP/202";
                 Assert.True(console.SendAction(hangup));
-                Assert.True(Until(() => ExtensionTable.Get(201).state == Extension.State.Idle && ExtensionTable.Get(202).state == Extension.State.Idle));
+                Assert.True(Wait.Until(() => ExtensionTable.Get(201).state == Extension.State.Idle && ExtensionTable.Get(202).state == Extension.State.Idle));
                 Assert.Equal(0, ExtensionTable.Get(201).peerExtension);
 
                 DisposeInTime(console);
@@ -82,9 +76,9 @@ namespace tools.Tests
                 Assert.False(console.SendAction(ping));
 
                 console.Start();
-                Assert.True(Until(() => console.GetFSMState() == AMConsole.State.Standby));
+                Assert.True(Wait.Until(() => console.GetFSMState() == AMConsole.State.Standby));
                 Assert.True(console.SendAction(ping));
-                Assert.True(Until(() => { lock (server.Received) return server.Received.Exists(p => p == "Action: Ping\r\nActionID: 77\r\n"); }));
+                Assert.True(Wait.Until(() => { lock (server.Received) return server.Received.Exists(p => p == "Action: Ping\r\nActionID: 77\r\n"); }));
                 DisposeInTime(console);
             }
         }
@@ -96,7 +90,7 @@ namespace tools.Tests
             {
                 AMConsole console = Console(server, "wrong", true);
                 console.Start();
-                Assert.True(Until(() => { lock (server.Received) return server.Received.Count >= 2; }));
+                Assert.True(Wait.Until(() => { lock (server.Received) return server.Received.Count >= 2; }));
                 Assert.Equal(AMConsole.State.Login, console.GetFSMState());
                 Assert.Null(ExtensionTable.Get(301));
                 DisposeInTime(console);

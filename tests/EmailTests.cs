@@ -17,10 +17,7 @@ namespace tools.Tests
 
         public SmtpServer()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            Port = Wait.FreePort();
             ProcessStartInfo info = new ProcessStartInfo("/usr/bin/python3", "-u -m aiosmtpd -n -l localhost:" + Port)
             { UseShellExecute = false, RedirectStandardOutput = true };
             m_process = Process.Start(info);

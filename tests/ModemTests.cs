@@ -12,12 +12,6 @@ namespace tools.Tests
     /// </summary>
     public class ModemTests
     {
-        static bool Until(Func<bool> condition, int seconds)
-        {
-            for (int i = 0; i < seconds * 10; i++) { if (condition()) return true; Thread.Sleep(100); }
-            return condition();
-        }
-
         [Fact]
         public void OpenSerial_settings_and_missing_port()
         {
@@ -135,12 +129,12 @@ namespace tools.Tests
                 gsm.Receive("+5215551234567", "hola");
                 service.SendSMS("5550009999", "adios");
 
-                Assert.True(Until(() => got != null, 30));
+                Assert.True(Wait.Until(() => got != null, 30));
                 Assert.Equal("5551234567", got.cellnumber);
                 Assert.Equal("hola", got.content);
                 Assert.Equal("ctx", gotCb);
-                Assert.True(Until(() => { lock (gsm.Sent) return gsm.Sent.Exists(s => s.Number == "5550009999" && s.Text == "adios"); }, 30));
-                Assert.True(Until(() => { lock (gsm.Stored) return gsm.Stored.Count == 0; }, 30));
+                Assert.True(Wait.Until(() => { lock (gsm.Sent) return gsm.Sent.Exists(s => s.Number == "5550009999" && s.Text == "adios"); }, 30));
+                Assert.True(Wait.Until(() => { lock (gsm.Stored) return gsm.Stored.Count == 0; }, 30));
 
                 Thread stopper = new Thread(service.Delete);
                 stopper.Start();

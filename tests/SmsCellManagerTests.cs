@@ -64,27 +64,12 @@ namespace tools.Tests
             public void Dispose() { m_client.Close(); }
         }
 
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static bool Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100; i++) { if (condition()) return true; Thread.Sleep(100); }
-            return condition();
-        }
-
         static SmsCellManager Started(out int port)
         {
-            port = FreePort();
+            port = Wait.FreePort();
             SmsCellManager manager = new SmsCellManager(port);
             manager.Start();
-            Assert.True(Until(() => manager.status == SmsCellManager.Status.OK));
+            Assert.True(Wait.Until(() => manager.status == SmsCellManager.Status.OK));
             return manager;
         }
 
@@ -100,7 +85,7 @@ namespace tools.Tests
             SmsCellManager manager = Started(out port);
             using (Phone phone = new Phone(port, "111"))
             {
-                Assert.True(Until(() => Connected(manager, "111")));
+                Assert.True(Wait.Until(() => Connected(manager, "111")));
                 Assert.True(manager.GetListOfCellsConected().ContainsKey("111"));
                 Assert.Equal(SmsCellManager.SmsCell.State.INITIAL, manager.Cell_getStatus("999"));
 
@@ -130,10 +115,10 @@ namespace tools.Tests
             using (Phone a = new Phone(port, "221"))
             using (Phone b = new Phone(port, "222"))
             {
-                Assert.True(Until(() => Connected(manager, "221") && Connected(manager, "222")));
+                Assert.True(Wait.Until(() => Connected(manager, "221") && Connected(manager, "222")));
                 a.Send("DATA|5553334444|desde a");
                 b.Send("DATA|5556667777|desde b");
-                Assert.True(Until(() => byDefault != null && byPhone != null));
+                Assert.True(Wait.Until(() => byDefault != null && byPhone != null));
                 Assert.Equal("def:5553334444:desde a", byDefault);
                 Assert.Equal("own:5556667777:desde b", byPhone);
             }
@@ -155,7 +140,7 @@ namespace tools.Tests
             {
                 Assert.Equal("5550000001|uno", phone.ReadFrame());
                 Assert.Equal("5550000002|dos", phone.ReadFrame());
-                Assert.True(Until(() => manager.Queue_space() == 2));
+                Assert.True(Wait.Until(() => manager.Queue_space() == 2));
 
                 Task<string> ask = Task.Run(() => manager.Queue_send2Vias("5559990000", "saldo?", 3000, 5000));
                 Assert.Equal("5559990000|saldo?", phone.ReadFrame());
@@ -180,7 +165,7 @@ namespace tools.Tests
             using (Phone a = new Phone(port, "441"))
             using (Phone b = new Phone(port, "442"))
             {
-                Assert.True(Until(() => Connected(manager, "441") && Connected(manager, "442")));
+                Assert.True(Wait.Until(() => Connected(manager, "441") && Connected(manager, "442")));
                 Assert.Equal(2, manager.Cell_sendBroadcastSMS("5551231234", "aviso"));
                 Assert.Equal("5551231234|aviso", a.ReadFrame());
                 Assert.Equal("5551231234|aviso", b.ReadFrame());
