@@ -23,23 +23,17 @@ namespace tools.Tests
             m_process = Process.Start(info);
             m_process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
             m_process.BeginOutputReadLine();
-            for (int i = 0; i < 100; i++)
+            Wait.Until(() =>
             {
-                try { new TcpClient("localhost", Port).Close(); return; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+                try { new TcpClient("localhost", Port).Close(); return true; }
+                catch (SocketException) { return false; }
+            });
         }
 
         /// <summary>The text of the messages received so far, once count of them have ended.</summary>
         public string Messages(int count)
         {
-            for (int i = 0; i < 100; i++)
-            {
-                lock (m_lines)
-                    if (m_lines.FindAll(l => l.Contains("END MESSAGE")).Count >= count)
-                        return string.Join("\n", m_lines);
-                Thread.Sleep(100);
-            }
+            Wait.Until(() => { lock (m_lines) return m_lines.FindAll(l => l.Contains("END MESSAGE")).Count >= count; });
             lock (m_lines) return string.Join("\n", m_lines);
         }
 
