@@ -35,6 +35,22 @@ namespace tools.Tests
         }
     }
 
+    public class Chore : DBTable
+    {
+        public string note { get; set; }
+        public int id { get; set; }
+        public string code { get; set; }
+        public int n { get; set; }
+        public bool done { get; set; }
+
+        public Chore()
+        {
+            TableName = "chore";
+            SetPrimaryKey("code");
+            SetAutoincrement("id");
+        }
+    }
+
     [Collection("db")]
     public class DatabaseTests
     {
@@ -111,6 +127,26 @@ namespace tools.Tests
         }
 
         [Fact]
+        public void DBTable_update_after_null_property_and_bool_read()
+        {
+            Db.Exec("CREATE TABLE IF NOT EXISTS chore (id INT NOT NULL AUTO_INCREMENT UNIQUE, code VARCHAR(40) PRIMARY KEY, note VARCHAR(50), n INT, done TINYINT(1))");
+            string code = Guid.NewGuid().ToString("N");
+            Assert.True(new Chore { code = code, note = "x", n = 2, done = true }.Insert());
+
+            Chore back = new Chore { code = code };
+            Assert.True(back.Read());
+            Assert.True(back.done);
+
+            back.note = null;
+            back.n = 3;
+            Assert.True(back.Update());
+            Chore again = new Chore { code = code };
+            Assert.True(again.Read());
+            Assert.Equal(3, again.n);
+            Assert.Equal("x", again.note);
+        }
+
+        [Fact]
         public void CDBTable_value_list_skips_unset_date_and_autoincrement()
         {
             Person p = new Person { id = 7, name = "Ana", active = true };
@@ -128,9 +164,14 @@ namespace tools.Tests
             File.WriteAllText(Path.Combine(dir, "b.sql"),
                 "INSERT INTO script_t VALUES (1, 'one');\n-- INSERT INTO script_t VALUES (2, 'two');\nINSERT INTO script_t\nVALUES (3,\n'three');\n");
 
+            // Scripts run in name order, whatever order the folder lists them in.
+            foreach (int i in new[] { 3, 1, 2 })
+                File.WriteAllText(Path.Combine(dir, "c" + i + ".sql"), "UPDATE script_t SET s = CONCAT(s, '" + i + "') WHERE n = 1;\n");
+
             Sql.ExecuteSQLSentences(dir);
 
             Assert.Equal("2", Db.Scalar("SELECT COUNT(*) FROM script_t"));
+            Assert.Equal("one123", Db.Scalar("SELECT s FROM script_t WHERE n = 1"));
             Assert.Equal("three", Db.Scalar("SELECT s FROM script_t WHERE n = 3"));
             Directory.Delete(dir, true);
         }

@@ -68,6 +68,7 @@ namespace tools.Tests
                 var cells = x.worksheetPart.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>();
                 Assert.Contains(cells, c => c.CellReference == "D1" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.Number);
                 Assert.Contains(cells, c => c.CellReference == "E1" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.String);
+                Assert.Contains(cells, c => c.CellReference == "F1" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.Number);
             }
         }
 

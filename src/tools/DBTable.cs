@@ -437,7 +437,7 @@ namespace tools
                                         {
                                             // Booleans are stored as a tiny integer, so any
                                             // nonzero value reads as true.
-                                            short value = Int16.Parse(reader[p.Name].ToString());
+                                            short value = Convert.ToInt16(reader[p.Name]);
                                             p.SetValue(this, value == 0 ? false : true, null);
                                         }
                                         else
@@ -585,10 +585,7 @@ namespace tools
                             {
                                 DbType sqlType = GetSQLTypeFrom(p.PropertyType);
                                 object o = (object)p.GetValue(this, null);
-                                // Continue here skips c++, so every later property reads the flags
-                                // of its neighbour. This holds for the zero-tick DateTime skip and
-                                // for the catch as well.
-                                if (o == null){continue;}
+                                if (o == null){c++;continue;}
                                 else
                                 {
                                     // Boolean no es un valor soportado por MySQL se pasa como tiny int (0/1)
@@ -608,7 +605,7 @@ namespace tools
                                     {
                                         if (p.PropertyType.Name.Equals("DateTime"))
                                         {
-                                            if (((DateTime)o).Ticks ==  0) continue;
+                                            if (((DateTime)o).Ticks ==  0) {c++;continue;}
                                         }
                                         cmd.Parameters.Add(cn.Create_DbParam("@" + p.Name, sqlType, o));
                                     }

@@ -125,12 +125,14 @@ namespace tools
         public static void ExecuteSQLSentences(String path )
         {
             String[] subdirs = Directory.GetDirectories(path);
+            Array.Sort(subdirs, StringComparer.OrdinalIgnoreCase);
             foreach (String s in subdirs)
             {
                 ExecuteSQLSentences(s);
             }
 
             String[] files = Directory.GetFiles(path);
+            Array.Sort(files, StringComparer.OrdinalIgnoreCase);
             foreach (String file in files)
             {
                 ExecuteSQLSentencesFromFile(file);

@@ -267,7 +267,7 @@ namespace tools.Excel
                 else
                     theCell.CellValue.Text = val.ToString();
 
-                theCell.DataType = new EnumValue<CellValues>( CellValues.Date );
+                theCell.DataType = new EnumValue<CellValues>( CellValues.Number );
             }
         }
 
