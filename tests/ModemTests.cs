@@ -104,11 +104,12 @@ namespace tools.Tests
                     new Modem.ATSentence("AT", "OK", 0, 200, 0),
                     new Modem.ATSentence("AT+CGMI", "stand-in", 5, -200, 1),
                     new Modem.ATSentence("AT+NOPE", "!OK", 0, 200, 0),
+                    new Modem.ATSentence("AT", "", 0, 200, 0),
                 };
                 string response;
                 int executed;
                 Assert.True(Modem.ATSentence.ExecuteScript(port, script, out response, out executed));
-                Assert.Equal(3, executed);
+                Assert.Equal(4, executed);
 
                 Assert.False(Modem.ATSentence.ExecuteScript(port, new[] { new Modem.ATSentence("AT", "!OK", 0, 200, 1) }, out response, out executed));
                 Assert.Equal(0, executed);

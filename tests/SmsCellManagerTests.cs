@@ -24,10 +24,12 @@ namespace tools.Tests
                 Send("IMEI|" + imei);
             }
 
-            public void Send(string text)
+            /// <summary>Sends one frame; with split, its first bytes go in a write of their own.</summary>
+            public void Send(string text, int split = 0)
             {
                 byte[] data = Encoding.UTF8.GetBytes("\x02" + text + "\x03");
-                m_stream.Write(data, 0, data.Length);
+                if (split > 0) { m_stream.Write(data, 0, split); Thread.Sleep(200); }
+                m_stream.Write(data, split, data.Length - split);
             }
 
             /// <summary>Answers a send after a moment, as a phone does once the SMS is out.</summary>
@@ -116,11 +118,12 @@ namespace tools.Tests
             using (Phone b = new Phone(port, "222"))
             {
                 Assert.True(Wait.Until(() => Connected(manager, "221") && Connected(manager, "222")));
-                a.Send("DATA|5553334444|desde a");
-                b.Send("DATA|5556667777|desde b");
+                // The first write ends inside the two bytes of 'ñ'.
+                a.Send("DATA|5553334444|mañana sí", 20);
+                b.Send("DATA|5556667777|precio 10|20");
                 Assert.True(Wait.Until(() => byDefault != null && byPhone != null));
-                Assert.Equal("def:5553334444:desde a", byDefault);
-                Assert.Equal("own:5556667777:desde b", byPhone);
+                Assert.Equal("def:5553334444:mañana sí", byDefault);
+                Assert.Equal("own:5556667777:precio 10|20", byPhone);
             }
             manager.Stop();
         }

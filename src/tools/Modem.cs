@@ -386,7 +386,7 @@ namespace tools {
 
                     bool positiveAssertion = true;
                     String exptectedResponse = this.response;
-                    if (exptectedResponse[0] == '!') { exptectedResponse = exptectedResponse.Substring(1); positiveAssertion = false; }
+                    if (exptectedResponse.Length > 0 && exptectedResponse[0] == '!') { exptectedResponse = exptectedResponse.Substring(1); positiveAssertion = false; }
 
                     if (string.IsNullOrEmpty(resp)) {
                         if (positiveAssertion) {

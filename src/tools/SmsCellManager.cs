@@ -256,6 +256,9 @@ namespace tools
                 
                 Byte[] buffer = new Byte[SMSMSMGRrxBufferSize];
                 StringBuilder stringBuilder = new StringBuilder();
+                // What the phone sends is UTF-8; the decoder keeps a character whose bytes arrive over several reads.
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[2];
 
                 NetworkStream stream = null;
                 
@@ -298,10 +301,11 @@ namespace tools
                             if (buffer[i] == '\x02')
                             {   // reinicia la concatenacion
                                 stringBuilder.Clear();
+                                decoder.Reset();
                             }
                             else if (buffer[i] == '\x03')
                             {
-                                String []data4check = stringBuilder.ToString().Split('|');
+                                String []data4check = stringBuilder.ToString().Split(new char[] { '|' }, 3);
                                     
                                 if (data4check[0]=="IMEI")
                                 {
@@ -354,7 +358,7 @@ namespace tools
                             }
                             else
                             {
-                                stringBuilder.Append((char)(buffer[i]));
+                                stringBuilder.Append(chars, 0, decoder.GetChars(buffer, i, 1, chars, 0));
                             }
                         }
                     }
