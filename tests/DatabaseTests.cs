@@ -42,6 +42,7 @@ namespace tools.Tests
         public string code { get; set; }
         public int n { get; set; }
         public bool done { get; set; }
+        public TimeSpan starts { get; set; }
 
         public Chore()
         {
@@ -127,23 +128,26 @@ namespace tools.Tests
         }
 
         [Fact]
-        public void DBTable_update_after_null_property_and_bool_read()
+        public void DBTable_update_after_null_property_bool_read_and_time_of_day()
         {
-            Db.Exec("CREATE TABLE IF NOT EXISTS chore (id INT NOT NULL AUTO_INCREMENT UNIQUE, code VARCHAR(40) PRIMARY KEY, note VARCHAR(50), n INT, done TINYINT(1))");
+            Db.Exec("CREATE TABLE IF NOT EXISTS chore (id INT NOT NULL AUTO_INCREMENT UNIQUE, code VARCHAR(40) PRIMARY KEY, note VARCHAR(50), n INT, done TINYINT(1), starts TIME)");
             string code = Guid.NewGuid().ToString("N");
-            Assert.True(new Chore { code = code, note = "x", n = 2, done = true }.Insert());
+            Assert.True(new Chore { code = code, note = "x", n = 2, done = true, starts = new TimeSpan(7, 30, 0) }.Insert());
 
             Chore back = new Chore { code = code };
             Assert.True(back.Read());
             Assert.True(back.done);
+            Assert.Equal(new TimeSpan(7, 30, 0), back.starts);
 
             back.note = null;
             back.n = 3;
+            back.starts = new TimeSpan(1, 8, 15, 0, 500);
             Assert.True(back.Update());
             Chore again = new Chore { code = code };
             Assert.True(again.Read());
             Assert.Equal(3, again.n);
             Assert.Equal("x", again.note);
+            Assert.Equal(new TimeSpan(8, 15, 0), again.starts);
         }
 
         [Fact]

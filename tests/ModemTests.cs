@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
 using System.Threading;
 using Stubs;
@@ -123,16 +124,20 @@ namespace tools.Tests
         {
             using (GsmModem gsm = new GsmModem())
             {
-                SMServices.SMS got = null;
+                List<SMServices.SMS> got = new List<SMServices.SMS>();
                 object gotCb = null;
-                SMServices service = new SMServices(gsm.PortName, "115200,N,8,1", (sms, cb) => { got = sms; gotCb = cb; }, "ctx");
-                service.Start();
+                SMServices service = new SMServices(gsm.PortName, "115200,N,8,1", (sms, cb) => { lock (got) got.Add(sms); gotCb = cb; }, "ctx");
+                // One listing: a national-format sender before a '+' one.
+                gsm.Receive("5550001111", "primero");
                 gsm.Receive("+5215551234567", "hola");
+                service.Start();
                 service.SendSMS("5550009999", "adios");
 
-                Assert.True(Wait.Until(() => got != null, 30));
-                Assert.Equal("5551234567", got.cellnumber);
-                Assert.Equal("hola", got.content);
+                Assert.True(Wait.Until(() => { lock (got) return got.Count == 2; }, 30));
+                Assert.Equal("5550001111", got[0].cellnumber);
+                Assert.Equal("primero", got[0].content);
+                Assert.Equal("5551234567", got[1].cellnumber);
+                Assert.Equal("hola", got[1].content);
                 Assert.Equal("ctx", gotCb);
                 Assert.True(Wait.Until(() => { lock (gsm.Sent) return gsm.Sent.Exists(s => s.Number == "5550009999" && s.Text == "adios"); }, 30));
                 Assert.True(Wait.Until(() => { lock (gsm.Stored) return gsm.Stored.Count == 0; }, 30));

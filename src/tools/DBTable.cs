@@ -305,7 +305,7 @@ namespace tools
                                         // is sent as 1970-01-01 02:30:15, so the day count and
                                         // milliseconds are dropped.
                                         DateTime t = new DateTime(1970, 1, 1, ((TimeSpan)o).Hours, ((TimeSpan)o).Minutes, ((TimeSpan)o).Seconds);
-                                        cmd.Parameters.Add(cn.Create_DbParam("@" + p.Name, sqlType, t));
+                                        cmd.Parameters.Add(cn.Create_DbParam("@" + p.Name, DbType.DateTime, t));
                                     }
                                     else
                                     {
@@ -599,7 +599,7 @@ namespace tools
                                     {
                                         // Falsear una fecha a partir de las horas y minutos!
                                         DateTime t = new DateTime(1970, 1, 1, ((TimeSpan)o).Hours, ((TimeSpan)o).Minutes, ((TimeSpan)o).Seconds);
-                                        cmd.Parameters.Add(cn.Create_DbParam("@" + p.Name, sqlType, t));
+                                        cmd.Parameters.Add(cn.Create_DbParam("@" + p.Name, DbType.DateTime, t));
                                     }
                                     else
                                     {

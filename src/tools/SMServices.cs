@@ -78,7 +78,7 @@ namespace tools
                     modemResponse = modemResponse.Substring(INDX + 11);
 
                     INDX = modemResponse.IndexOf(",\"+");
-                    if (INDX < 0)
+                    if (INDX < 0 || INDX != modemResponse.IndexOf(",\""))
                     {
                         INDX = modemResponse.IndexOf(",\"");
                         if (INDX < 0) { break; }
