@@ -109,7 +109,7 @@ namespace Stubs
         static string Packet(params string[] lines) { return string.Join("\r\n", lines) + "\r\n\r\n"; }
 
         /// <summary>Events go to every session, as the exchange sends them.</summary>
-        void Raise(params string[] lines)
+        public void Raise(params string[] lines)
         {
             lock (m_sessions) foreach (Stream s in m_sessions) { try { Write(s, Packet(lines)); } catch (Exception) { } }
         }

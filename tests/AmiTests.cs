@@ -61,8 +61,30 @@ namespace tools.Tests
                 Assert.True(Wait.Until(() => ExtensionTable.Get(201).state == Extension.State.Idle && ExtensionTable.Get(202).state == Extension.State.Idle));
                 Assert.Equal(0, ExtensionTable.Get(201).peerExtension);
 
+                // An Unlink alone unlinks both sides; its pairs are numbered from 1.
+                Assert.True(console.SendAction(originate));
+                Assert.True(Wait.Until(() => ExtensionTable.Get(201).peerExtension == 202));
+                server.Raise("Event: Unlink", "Channel1: Local/202@default-0000ff01;2", "Channel2: SIP/202-0000ff02",
+                    "CallerID1: 201", "CallerID2: 202");
+                Assert.True(Wait.Until(() => ExtensionTable.Get(201).peerExtension == 0 && ExtensionTable.Get(202).peerExtension == 0));
+
                 DisposeInTime(console);
             }
+        }
+
+        [Fact]
+        public void Dispose_after_the_exchange_went_away()
+        {
+            AMConsole console;
+            using (AmiServer server = new AmiServer(new AmiServer.Peer[0]))
+            {
+                console = Console(server, "secret", false);
+                console.Start();
+                Assert.True(Wait.Until(() => console.GetFSMState() == AMConsole.State.Standby));
+            }
+            // The receive thread has seen the socket close and sleeps before it reports it.
+            Thread.Sleep(1000);
+            DisposeInTime(console);
         }
 
         [Fact]

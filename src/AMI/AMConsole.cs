@@ -12,7 +12,8 @@ namespace AMI
     /// <summary>
     /// Keeps a live connection to the exchange's management interface. Three threads do the work:
     /// RunProc runs the state machine, TxProc sends queued text and RxProc splits incoming text
-    /// into packets. Idle threads suspend themselves and are woken with Resume.
+    /// into packets. Idle threads wait on their own wake event, which keeps a wake that comes
+    /// before the wait.
     /// </summary>
     public class AMConsole : IDisposable
     {
@@ -135,6 +136,9 @@ namespace AMI
             private Thread m_txProc;
             private Thread m_rxProc;
             private Thread m_runProc;
+            private AutoResetEvent m_txWake = new AutoResetEvent(false);
+            private AutoResetEvent m_rxWake = new AutoResetEvent(false);
+            private AutoResetEvent m_runWake = new AutoResetEvent(false);
 
             private List<AMAction> m_amActionsList;
             private List<string> m_sin;
@@ -211,8 +215,8 @@ namespace AMI
 
 
              /// <summary>
-             /// Safe to call from any thread. Resume wakes RunProc if it is suspended. It throws
-             /// when RunProc is running or not yet started, and the catch discards that.
+             /// Safe to call from any thread. The wake is kept until RunProc next waits, so an
+             /// event queued while RunProc is still running is not left behind.
              /// </summary>
              private void FSM_enqueueEvent(Event ev)
             {
@@ -222,7 +226,7 @@ namespace AMI
                     m_fsmEventsList.Add(ev);
                     try
                     {
-                        m_runProc.Resume();
+                        m_runWake.Set();
                     }
                     catch (Exception) { }
                 }
@@ -317,7 +321,7 @@ namespace AMI
 
                 try
                 {
-                    m_txProc.Resume();
+                    m_txWake.Set();
                 }
                 catch (Exception) { }
                 try
@@ -332,7 +336,7 @@ namespace AMI
                 catch (Exception) { }
                 try
                 {
-                    m_rxProc.Resume();
+                    m_rxWake.Set();
                 }
                 catch (Exception) { }
                 try
@@ -401,8 +405,8 @@ namespace AMI
            
 
             /// <summary>
-            /// Returns false when the thread was not suspended, because Resume throws then. The
-            /// send queue is still read the next time TxProc loops.
+            /// A wake sent while TxProc is busy is kept, so the send queue is read again before
+            /// TxProc next waits.
             /// </summary>
             private bool Act_ResumeTxProc()
             {                
@@ -410,7 +414,7 @@ namespace AMI
                     try
                     {
 
-                        m_txProc.Resume();                  
+                        m_txWake.Set();
                         return true;
                     
                     }
@@ -422,7 +426,7 @@ namespace AMI
                 
                     try
                     {
-                        m_rxProc.Resume();
+                        m_rxWake.Set();
                         return true;
                     }
                     catch (Exception) { }
@@ -577,7 +581,7 @@ namespace AMI
                 catch (Exception) { }
                 try
                 {
-                    m_rxProc.Resume();
+                    m_rxWake.Set();
                 }
                 catch (Exception) { }
                 try
@@ -587,7 +591,7 @@ namespace AMI
                 catch (Exception) { }
                 try
                 {
-                    m_txProc.Resume();
+                    m_txWake.Set();
                 }
                 catch (Exception) { }
                 try
@@ -597,7 +601,7 @@ namespace AMI
                 catch (Exception) { }
                 try
                 {
-                    m_runProc.Resume();
+                    m_runWake.Set();
                 }
                 catch (Exception) { }
                 try
@@ -612,8 +616,8 @@ namespace AMI
         #region Procs
             /// <summary>
             /// A line is removed from the queue only after Send succeeds. After a failure the same
-            /// line is sent again. When the queue is empty the thread suspends until a ResumeTxProc
-            /// action wakes it.
+            /// line is sent again once the state machine has reconnected and woken the thread. When
+            /// the queue is empty the thread waits until a ResumeTxProc action wakes it.
             /// </summary>
             private void TxProc()
             {
@@ -632,10 +636,9 @@ namespace AMI
                             if (m_continue == false)
                                 break;
                         }
-                        // Suspend blocks this thread until another thread calls Resume. Returning
-                        // to the top of the loop then picks up new lines or sees m_continue
-                        // cleared.
-                        Thread.CurrentThread.Suspend();
+                        // Blocks this thread until another thread wakes it. Returning to the top
+                        // of the loop then picks up new lines or sees m_continue cleared.
+                        m_txWake.WaitOne();
                     }
                     else try
                     {
@@ -648,7 +651,12 @@ namespace AMI
                     }
                     catch (Exception)
                     {
+                        // Only a wake sent after this failure counts. A stop that came first is
+                        // seen through m_continue, which is cleared before the wake.
+                        m_txWake.Reset();
+                        lock (this) { if (!m_continue) break; }
                         FSM_enqueueEvent(Event.SocketFail);
+                        m_txWake.WaitOne();
                     }
                 }
             }
@@ -683,8 +691,12 @@ namespace AMI
                         // extra CRLF. It also resets the parser, so a partly received packet is
                         // not continued.
                         first = true;
+                        // Only a wake sent after this failure counts. A stop that came first is
+                        // seen through m_continue, which is cleared before the wake.
+                        m_rxWake.Reset();
+                        lock (this) { if (!m_continue) break; }
                         FSM_enqueueEvent(Event.SocketFail);
-                        Thread.CurrentThread.Suspend();                        
+                        m_rxWake.WaitOne();
                     }
                     else
                     {
@@ -695,8 +707,13 @@ namespace AMI
                         catch (Exception)
                         {
                             first = true;
+                            m_rxWake.Reset();
+                            lock (this) { if (!m_continue) break; }
                             FSM_enqueueEvent(Event.SocketFail);
-                            Thread.CurrentThread.Suspend();
+                            m_rxWake.WaitOne();
+                            // Nothing was received: the next connection's greeting still needs
+                            // the first flag.
+                            continue;
                         }
 
                         // The greeting after a connect is a single CRLF-ended line. The added CRLF
@@ -806,7 +823,7 @@ namespace AMI
 
             /// <summary>
             /// The only thread that runs FSM actions, so actions never run at the same time as each
-            /// other. It suspends while the event queue is empty. FSM_enqueueEvent wakes it.
+            /// other. It waits while the event queue is empty. FSM_enqueueEvent wakes it.
             /// </summary>
             private void RunProc()
             {
@@ -825,7 +842,7 @@ namespace AMI
                         FSM_dispatchEvent(ev);
                     else
                     {
-                        Thread.CurrentThread.Suspend();
+                        m_runWake.WaitOne();
                     }                   
 
                 }//while true
@@ -1077,10 +1094,10 @@ namespace AMI
                         {
                             try
                             {
-                                // Checks up to four numbered Channel/CallerID pairs and stops at
-                                // the first pair that is missing. A pair whose channel and caller
+                                // Checks up to four numbered Channel/CallerID pairs, from
+                                // Channel1/CallerID1, and stops at the first pair that is missing. A pair whose channel and caller
                                 // ID resolve to different extensions sets both to Idle.
-                                for (int i = 0; i < 4; ++i)
+                                for (int i = 1; i <= 4; ++i)
                                 {
                                     if (ev["Channel" + i] == null || ev["CallerID" + i] == null)
                                         break;

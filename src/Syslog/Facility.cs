@@ -31,7 +31,7 @@ namespace Syslog {
 		/// <summary>
 		/// Network news subsystem
 		/// </summary>
-		News = 6,
+		News = 7,
 		//Pendiente
 		PENDIENTE = 8,
 		//Error in transaction
