@@ -21,6 +21,19 @@ namespace tools.Tests
         }
     }
 
+    public class Tag : CDBTable
+    {
+        public long id { get; set; }
+        public char mark { get; set; }
+
+        public Tag(string table)
+        {
+            TableName = table;
+            SetPrimaryKey("id");
+            SetAutoincrement("id");
+        }
+    }
+
     public class Visit : DBTable
     {
         public int visit_id { get; set; }
@@ -85,6 +98,17 @@ namespace tools.Tests
         }
 
         [Fact]
+        public void CDBTable_insert_takes_the_id_the_server_gave_and_a_char_as_text()
+        {
+            Db.Exec("CREATE TABLE IF NOT EXISTS tag (id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, mark CHAR(1))");
+            // The table named with its database, as a caller may name it.
+            string database = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(Db.ConnectionString).Database;
+            Tag t = new Tag(database + ".tag") { mark = 'ñ' };
+            Assert.True(t.Insert());
+            Assert.Equal("ñ", Db.Scalar("SELECT mark FROM tag WHERE id = " + t.id));
+        }
+
+        [Fact]
         public void Catalog_states_insert_read_by_keys_update_delete()
         {
             cat_states first = new cat_states { country_id = 52, name = "Jalisco " + Guid.NewGuid(), sepomex_id = 14 };
@@ -120,6 +144,12 @@ namespace tools.Tests
             Assert.Equal("'0','Luis','" + new DateTime(0) + "'", v.GetFieldValueListAsCSV(false, false));
             Assert.True(v.Insert());
             Assert.Equal("", Db.Scalar("SELECT at FROM visit WHERE visit_id = " + v.visit_id));
+
+            // A caller that gives the id itself keeps it once the column is no longer auto-increment.
+            Visit given = new Visit { visit_id = v.visit_id + 1000, who = "Eva" };
+            given.RemoveAutoincrement();
+            Assert.True(given.Insert());
+            Assert.Equal(v.visit_id + 1000, given.visit_id);
 
             v.dbProviderName = DBConnection.ProviderName.MSSql;
             Assert.Equal("[who]", v.GetFieldNameListAsCSV(true, false, false));

@@ -51,7 +51,7 @@ namespace MySQLDB {
                 m_mysqlType[i++] = MySqlDbType.Int64;
                 m_mysqlType[i++] = MySqlDbType.Double;
                 m_mysqlType[i++] = MySqlDbType.Double;
-                m_mysqlType[i++] = MySqlDbType.Byte;
+                m_mysqlType[i++] = MySqlDbType.String;
                 m_mysqlType[i++] = MySqlDbType.Byte;
                 m_mysqlType[i++] = MySqlDbType.Float;
                 m_mysqlType[i++] = MySqlDbType.Decimal;
@@ -89,7 +89,8 @@ namespace MySQLDB {
         /// auto-increment flags are indexed in the same order as __m_pi.
         /// </summary>
         public CDBTable() {
-            CreateListTypes();
+            // The lock keeps another thread from seeing a half-filled array.
+            lock (typeof(CDBTable)) CreateListTypes();
             System.Reflection.PropertyInfo[] _l_pi = GetType().GetProperties();
             System.Reflection.PropertyInfo[] __l_pi = typeof(CDBTable).GetProperties();
             // This size assumes every base property appears once in the derived list. For example,
@@ -147,8 +148,7 @@ namespace MySQLDB {
             }            
         }
         /// <summary>
-        /// Clears flags only up to and including the match. Flags on properties after it keep their
-        /// earlier values.
+        /// Marks the property with this name. Every other auto-increment flag is cleared.
         /// </summary>
         public void SetAutoincrement(string autoincrement_field) {
             int i = 0;
@@ -156,7 +156,6 @@ namespace MySQLDB {
                 __m_isAutoIncrement[i] = false;
                 if (_pi.Name.Equals(autoincrement_field)) {
                     __m_isAutoIncrement[i] = true;
-                    return;
                 }
                 i++;
             }
@@ -205,31 +204,12 @@ namespace MySQLDB {
             // them.
             string sql = "INSERT INTO " + TableName + "(" + GetFieldNameListAsCSV(true, false, false) + ") VALUES(" + GetFieldNameListAsCSV(true, false, true) + ");";
             using (MySqlDB db = new MySqlDB()) {
-                //primero leo el codigo en la tabla
-                long nextID = 0;
-                try {
-                    // Reads the table's next auto-increment value before inserting. If this fails,
-                    // nextID stays 0.
-                    MySqlDataReader rd = db.Query("SHOW TABLE STATUS LIKE '" + TableName + "'");
-                    rd.Read();
-                    nextID = rd.GetInt64("Auto_increment");
-                } catch (Exception) { }
-                // Closes the connection used by the status query. It is reopened before the insert
-                // runs.
-                db.Connection.Close();
                 try {
                     MySqlCommand command = new MySqlCommand(sql, db.Connection);                    
                     int i = 0;
                     foreach (System.Reflection.PropertyInfo _pi in __m_pi) {
                         if (__m_isAutoIncrement[i]) {                            
                             i++;
-                            try {
-                                // Writes the expected id back into the object. The property is
-                                // tried as long first, then as int for Int32 properties.
-                                _pi.SetValue(this, nextID, null);
-                            } catch (Exception) {
-                                _pi.SetValue(this, (int)nextID, null);//int
-                            }                            
                             continue;
                         }                            
                         MySqlDbType type = MySqlDbType.VarChar;
@@ -243,6 +223,20 @@ namespace MySQLDB {
                     // Succeeds only when exactly one row was inserted. Errors are logged, not
                     // thrown.
                     if (command.ExecuteNonQuery() == 1) ret = true;
+                    long nextID = command.LastInsertedId;
+                    i = 0;
+                    foreach (System.Reflection.PropertyInfo _pi in __m_pi) {
+                        if (ret && __m_isAutoIncrement[i]) {
+                            try {
+                                // Writes the id the server gave this row back into the object. The
+                                // property is tried as long first, then as int for Int32 properties.
+                                _pi.SetValue(this, nextID, null);
+                            } catch (Exception) {
+                                _pi.SetValue(this, (int)nextID, null);//int
+                            }
+                        }
+                        i++;
+                    }
                 } catch (Exception e) { Syslog.Syslog.Send("CDBTable.InsertToDB() " + e.Message); }
             }
             return ret;            
@@ -402,10 +396,10 @@ namespace MySQLDB {
                         }
                     }
                     db.Connection.Open();
-                    // Succeeds only when exactly one row was deleted. Exceptions are swallowed
-                    // here and are not logged.
+                    // Succeeds only when exactly one row was deleted. Errors are logged, not
+                    // thrown.
                     if (command.ExecuteNonQuery() == 1) { ret = true;return ret;}
-                } catch (Exception) { }
+                } catch (Exception e) { Syslog.Syslog.Send("CDBTable.Delete() " + e.Message); }
             }
             return ret;
         }

@@ -63,7 +63,7 @@ namespace tools
                 catch (System.Exception) { }
                 try { retValue.Add(typeof(double), DbType.Double); }
                 catch (System.Exception) { }
-                try { retValue.Add(typeof(Char), DbType.Byte); }
+                try { retValue.Add(typeof(Char), DbType.String); }
                 catch (System.Exception) { }
                 try { retValue.Add(typeof(Byte), DbType.Byte); }
                 catch (System.Exception) { }
@@ -188,6 +188,7 @@ namespace tools
             // Remueve la condición de autoincremental de todos los campos
             public void  RemoveAutoincrement()
             {
+                this.__m_ixAutoIncrement = -1;
                 for (int c = 0; c < this.__m_isAutoIncrement.Length; c++)
                 {
                     this.__m_isAutoIncrement[c] = false;
@@ -204,7 +205,6 @@ namespace tools
                     {
                         this.__m_ixAutoIncrement = c;
                         this.__m_isAutoIncrement[c] = true;
-                        break;
                     }
                     c++;
                 }
@@ -669,15 +669,15 @@ namespace tools
                             c++;
                         }
                         cn.Connection.Open();
-                        // Only a single deleted row counts as success; errors are swallowed and
-                        // give false.
+                        // Only a single deleted row counts as success; errors are logged and give
+                        // false.
                         if (cmd.ExecuteNonQuery() == 1)
                         { 
                             cn.Close();
                             retValue = true;return retValue;
                         }
                     }
-                    catch (Exception e){}
+                    catch (Exception e){ Syslog.Syslog.Send("DBTable.Delete() " + e.Message); }
                 }
                 return retValue;
             }
