@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using tools.Excel;
@@ -70,6 +71,29 @@ namespace tools.Tests
                 Assert.Contains(cells, c => c.CellReference == "E1" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.String);
                 Assert.Contains(cells, c => c.CellReference == "F1" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.Number);
             }
+
+            // Where the culture writes a decimal comma, a number still goes as "2.25" and "1,5" stays text.
+            InCulture("es-ES", () =>
+            {
+                using (ExcelRW x = new ExcelRW())
+                {
+                    x.Open(m_template);
+                    x.SelectSheet("Hoja1");
+                    x.SetCellValue("D1", (object)2.25m);
+                    x.SetCellValue("E1", "1,5");
+                    var cells = x.worksheetPart.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>();
+                    Assert.Contains(cells, c => c.CellReference == "D1" && c.CellValue.Text == "2.25" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.Number);
+                    Assert.Contains(cells, c => c.CellReference == "E1" && c.CellValue.Text == "1,5" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.String);
+                }
+            });
+        }
+
+        static void InCulture(string name, Action action)
+        {
+            CultureInfo old = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try { action(); }
+            finally { Thread.CurrentThread.CurrentCulture = old; }
         }
 
         [Fact]
@@ -110,6 +134,21 @@ namespace tools.Tests
             for (int i = 0; i < 300 && g.IsAlive(); i++) Thread.Sleep(100);
             Assert.False(g.IsAlive());
             Assert.Equal("dos", Cell(file, "A3", "Otra"));
+        }
+
+        [Fact]
+        public void Export_query_numbers_as_numbers()
+        {
+            Db.Use();
+            string file = Path.Combine(m_dir, "numbers.xlsx");
+            InCulture("es-ES", () => new GeneraExcelFile("SELECT CAST(1.5 AS DECIMAL(4,2)) AS d", m_template).StartSync(file));
+            using (ExcelRW x = new ExcelRW())
+            {
+                x.Open(file);
+                x.SelectSheet("Hoja1");
+                var cells = x.worksheetPart.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>();
+                Assert.Contains(cells, c => c.CellReference == "A2" && c.CellValue.Text == "1.50" && c.DataType.Value == DocumentFormat.OpenXml.Spreadsheet.CellValues.Number);
+            }
         }
 
         [Fact]

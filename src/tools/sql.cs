@@ -56,8 +56,9 @@ namespace tools
                 file = new StreamReader(m_fileName, encoding);
                 System.Threading.Thread.Sleep(3000);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Syslog.Syslog.Send(Facility.Kernel, Level.Information, "sql: error leyendo " + m_fileName + " " + e.Message);
             }
 
             if (file == null) { return; }
@@ -104,6 +105,8 @@ namespace tools
                 }
 
                 sentenceFlat = sentence.ToString();
+                // Nothing after the last ';' is left to run.
+                if (sentenceFlat.Length == 0) { continue; }
                 try
                 {
                     System.Threading.Thread.Sleep(100);

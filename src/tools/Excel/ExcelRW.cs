@@ -7,6 +7,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 
 namespace tools.Excel
@@ -171,11 +172,13 @@ namespace tools.Excel
                     break;
 
                 default:
-                    // Any value whose ToString parses as a double under the current culture is
-                    // stored as a number, so numeric-looking strings like "007" become numbers.
-                    if( double.TryParse(value.ToString(), out number) )
+                    // Any value whose invariant text parses as a plain number (no thousands
+                    // separators) is stored as a number, so numeric-looking strings like "007"
+                    // become numbers. A number's cell text always takes '.' as the separator.
+                    string text = Convert.ToString( value, CultureInfo.InvariantCulture );
+                    if( double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) )
                     {
-                        theCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue( value.ToString() );
+                        theCell.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue( text );
                         theCell.DataType = new EnumValue<CellValues>( CellValues.Number );
                     }
                     else

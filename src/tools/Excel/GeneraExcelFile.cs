@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -97,9 +98,13 @@ namespace tools.Excel
                     refCell.DataType = CellValues.Number;
                     refCell.CellValue = new CellValue(cellValue.ToString());
                     break;
+                case "System.Decimal":
+                case "System.Single":
+                case "System.Byte":
                 case "System.Double":
+                    // A number's cell text always takes '.' as the separator.
                     refCell.DataType = CellValues.Number;
-                    refCell.CellValue = new CellValue(cellValue.ToString());
+                    refCell.CellValue = new CellValue(Convert.ToString(cellValue, CultureInfo.InvariantCulture));
                     break;
                 case "System.SByte":
                     refCell.DataType = CellValues.Number;
@@ -160,9 +165,9 @@ namespace tools.Excel
         }
 
         /// <summary>
-        /// Thread body: rebuilds m_fileName from the template and writes every query row. Any
+        /// Thread body: rebuilds m_fileName from the template and writes every query row. A
         /// failure to copy or open makes it return with no exception, so callers can only tell by
-        /// the file itself.
+        /// the file itself. A failed query, header or save is logged and thrown.
         /// </summary>
         private void Task()
         {
@@ -251,7 +256,7 @@ namespace tools.Excel
                                 {
                                     Syslog.Syslog.Send("tools.Excel.GeneraExcelFile(1) " + err.Message);
                                     // A header failure is logged and then thrown; on the async
-                                    // path this exception ends the worker thread.
+                                    // path StartAsync's thread logs it and ends.
                                     throw new Exception("GeneraExcelFile.Task(). Error agregando header.");
                                 }
                             }
@@ -308,19 +313,28 @@ namespace tools.Excel
                     excelDoc.spreadsheetDocument.Close();
                     excelDoc.spreadsheetDocument.Dispose();
                 }
-                catch (Exception) { return; }
+                catch (Exception err)
+                {
+                    Syslog.Syslog.Send("tools.Excel.GeneraExcelFile(4) " + err.Message);
+                    throw;
+                }
             }
         }//Task
 
         /// <summary>
         /// Starts Task on a new thread and returns at once; poll IsAlive to know when the file is
-        /// finished. The file name must be set before Start because Task reads it.
+        /// finished. The file name must be set before Start because Task reads it. What Task
+        /// throws is logged, so it does not end the process.
         /// </summary>
         public bool StartAsync(string fileName)
         {
             try
             {
-                m_task = new Thread(new ThreadStart(this.Task));
+                m_task = new Thread(() =>
+                {
+                    try { this.Task(); }
+                    catch (Exception err) { Syslog.Syslog.Send("tools.Excel.GeneraExcelFile(2) " + err.Message); }
+                });
                 m_fileName = fileName;
                 m_task.Start();
             }
@@ -339,7 +353,8 @@ namespace tools.Excel
         }
 
         /// <summary>
-        /// Runs the export on the calling thread; it returns true even if Task stopped early.
+        /// Runs the export on the calling thread; it returns true even if Task stopped early at the
+        /// copy or the open. A failed query or save throws.
         /// </summary>
         public bool StartSync(string fileName)
         {
@@ -462,7 +477,11 @@ namespace tools.Excel
                     // on what Close does with the changed part.
                     excelDoc.spreadsheetDocument.Close();
                 }
-                catch (Exception) { return; }
+                catch (Exception err)
+                {
+                    Syslog.Syslog.Send("tools.Excel.GeneraExcelFile(4) " + err.Message);
+                    throw;
+                }
             }
         }
 

@@ -117,8 +117,9 @@ namespace tools.dhtmlx
                 m_page.Response.Flush();
                 m_page.Response.SuppressContent = true;
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                Syslog.Syslog.Send(Facility.Kernel, Level.Error, "grid error:" + err.Message);
             }
         }
     };
