@@ -70,9 +70,11 @@ namespace tools.Tests
                 email.SetEmailServer(new email.EmailServer { email_account = "cola@example.com", email_password = "pw", email_smtp_server = "localhost", email_smtp_port = smtp.Port });
                 email.StartEmailTxProcess();
                 Thread.Sleep(500);
+                email.EnqueueEmail(new email { destination = "cero@example.com", subject = "Sin cuerpo" });
                 email.EnqueueEmail(new email { destination = "uno@example.com", subject = "Primero", body = "texto" });
                 email.EnqueueEmail(new email { destination = "dos@example.com", subject = "Segundo", body = "<i>html</i>" });
-                string got = smtp.Messages(2);
+                string got = smtp.Messages(3);
+                Assert.Contains("Subject: Sin cuerpo", got);
                 Assert.Contains("To: uno@example.com", got);
                 Assert.Contains("Subject: Segundo", got);
                 Assert.Contains("text/html", got);

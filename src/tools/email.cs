@@ -17,6 +17,8 @@ namespace tools
         static List<email> m_emailBox = new List<email>();
         // Proceso que envía emails de la lista
         static Thread m_emailProcess = null;
+        // Despierta al proceso; guarda un aviso que llega antes de que espere
+        static AutoResetEvent m_emailWake = new AutoResetEvent(false);
         static EmailServer m_emailServer = null;
 
         public class EmailServer
@@ -36,9 +38,8 @@ namespace tools
             m_emailServer = es;
         }
         /// <summary>
-        /// Queues the message and wakes the sender thread. If the thread has not been started or is
-        /// not suspended, Resume throws, and the catch hides it; the message stays queued until the
-        /// thread next runs.
+        /// Queues the message and wakes the sender thread. A wake sent while the thread is busy is
+        /// kept, so the thread reads the queue again before it next waits.
         /// </summary>
         public static void EnqueueEmail(email email)
         {
@@ -48,7 +49,7 @@ namespace tools
                 {
                     m_emailBox.Add(email);
                 }
-                m_emailProcess.Resume();
+                m_emailWake.Set();
             }
             catch (Exception e)
             {
@@ -68,13 +69,13 @@ namespace tools
         }
         /// <summary>
         /// Setting the queue to null is the stop signal; the loop sees it, breaks out, and any
-        /// unsent messages are dropped. Resume wakes a suspended thread so it can see the signal,
-        /// and Join waits for it to end.
+        /// unsent messages are dropped. The wake lets a waiting thread see the signal, and Join
+        /// waits for it to end.
         /// </summary>
         public static void StopEmailTxProcess()
         {
                 try{lock (m_emailBox) { m_emailBox = null; }}catch (Exception e){}
-                try { m_emailProcess.Resume(); } catch (Exception e) { }
+                try { m_emailWake.Set(); } catch (Exception e) { }
                 try { m_emailProcess.Join(); } catch (Exception e) { }
                 Syslog.Syslog.Send("email.StopEmailProcess() OK");
         }
@@ -102,17 +103,18 @@ namespace tools
                 }
                 if (email == null)
                 {
-                    // The thread suspends itself when the queue is empty and runs again only when
-                    // EnqueueEmail or the stop call resumes it.
-                    try { Thread.CurrentThread.Suspend(); } catch (Exception e){break;}
+                    // The thread waits when the queue is empty and runs again only when
+                    // EnqueueEmail or the stop call wakes it.
+                    try { m_emailWake.WaitOne(); } catch (Exception e){break;}
                     continue;
                 }
                 
                 // Without a configured server, dequeued messages are dropped. A body beginning
-                // with "<" is sent as HTML.
+                // with "<" is sent as HTML; a message with no body is sent empty.
                 if (m_emailServer != null) 
                 {
-                    email.Send(email.destination, email.subject, email.body, m_emailServer.email_account, m_emailServer.email_password, m_emailServer.email_smtp_server, m_emailServer.email_smtp_port, m_emailServer.email_enable_ssl, email.body.StartsWith("<"));
+                    string body = email.body ?? String.Empty;
+                    email.Send(email.destination, email.subject, body, m_emailServer.email_account, m_emailServer.email_password, m_emailServer.email_smtp_server, m_emailServer.email_smtp_port, m_emailServer.email_enable_ssl, body.StartsWith("<"));
                 }                
             }
         }
@@ -120,21 +122,22 @@ namespace tools
         {
             
             try {
-                MailMessage message = new System.Net.Mail.MailMessage();
-
-                message.To.Add(new MailAddress(to));
-                message.From = new MailAddress(emailAccount);
-                message.Subject = subject;
-                message.IsBodyHtml = IsBodyHtml;
-                message.Body = emailContent;
-                NetworkCredential networkCredential = new System.Net.NetworkCredential(emailAccount.Split('@')[0], password);
-                SmtpClient smtpClient = new SmtpClient(smpt_server, smpt_port);
-                smtpClient.EnableSsl = enable_ssl;
-                // Only the account's credentials are set; any failure is reported only as false.
-                smtpClient.Credentials = networkCredential;
-                smtpClient.Send(message);
+                using (MailMessage message = new System.Net.Mail.MailMessage())
+                using (SmtpClient smtpClient = new SmtpClient(smpt_server, smpt_port))
+                {
+                    message.To.Add(new MailAddress(to));
+                    message.From = new MailAddress(emailAccount);
+                    message.Subject = subject;
+                    message.IsBodyHtml = IsBodyHtml;
+                    message.Body = emailContent;
+                    NetworkCredential networkCredential = new System.Net.NetworkCredential(emailAccount.Split('@')[0], password);
+                    smtpClient.EnableSsl = enable_ssl;
+                    // Only the account's credentials are set; a failure is logged and reported as false.
+                    smtpClient.Credentials = networkCredential;
+                    smtpClient.Send(message);
+                }
             }
-            catch (Exception e){ return false; }
+            catch (Exception e){ Syslog.Syslog.Send("email.Send() " + e.Message); return false; }
             return true;
         }
     }
