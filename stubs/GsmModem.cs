@@ -19,6 +19,8 @@ namespace Stubs
             public int Index;
             public string Status;
             public string Number;
+            /// <summary>The sender's name from the phone book, listed in the alpha field; null leaves it empty.</summary>
+            public string Name;
             public string Time;
             public string Text;
         }
@@ -149,7 +151,7 @@ namespace Stubs
                 foreach (Sms sms in Stored)
                 {
                     if (status != "ALL" && sms.Status != status) continue;
-                    answer.Append("+CMGL: " + sms.Index + ",\"" + sms.Status + "\",\"" + sms.Number + "\",,\"" + sms.Time + "\"\r\n" + sms.Text + "\r\n");
+                    answer.Append("+CMGL: " + sms.Index + ",\"" + sms.Status + "\",\"" + sms.Number + "\"," + (sms.Name == null ? "" : "\"" + sms.Name + "\"") + ",\"" + sms.Time + "\"\r\n" + sms.Text + "\r\n");
                     if (sms.Status == "REC UNREAD") sms.Status = "REC READ";
                 }
             Write(answer + "\r\nOK\r\n");

@@ -130,14 +130,19 @@ namespace tools.Tests
                 // One listing: a national-format sender before a '+' one.
                 gsm.Receive("5550001111", "primero");
                 gsm.Receive("+5215551234567", "hola");
+                // A sender the modem's phone book names.
+                gsm.Receive("5550002222", "con nombre");
+                lock (gsm.Stored) gsm.Stored[2].Name = "Juan";
                 service.Start();
                 service.SendSMS("5550009999", "adios");
 
-                Assert.True(Wait.Until(() => { lock (got) return got.Count == 2; }, 30));
+                Assert.True(Wait.Until(() => { lock (got) return got.Count == 3; }, 30));
                 Assert.Equal("5550001111", got[0].cellnumber);
                 Assert.Equal("primero", got[0].content);
                 Assert.Equal("5551234567", got[1].cellnumber);
                 Assert.Equal("hola", got[1].content);
+                Assert.Equal("5550002222", got[2].cellnumber);
+                Assert.Equal("con nombre", got[2].content);
                 Assert.Equal("ctx", gotCb);
                 Assert.True(Wait.Until(() => { lock (gsm.Sent) return gsm.Sent.Exists(s => s.Number == "5550009999" && s.Text == "adios"); }, 30));
                 Assert.True(Wait.Until(() => { lock (gsm.Stored) return gsm.Stored.Count == 0; }, 30));

@@ -38,6 +38,8 @@ namespace tools
             }
             catch (Exception )
             {
+                // A half-set-up modem is not used; run creates it again.
+                DeleteModem();
             }
 
             return;
@@ -97,7 +99,8 @@ namespace tools
                     fromNumber = modemResponse.Substring(INDX, INDX_End - INDX);
                     if (fromNumber.Length > 10) { fromNumber = fromNumber.Substring(fromNumber.Length - 10, 10); }
                     
-                    modemResponse = modemResponse.Substring(INDX_End + 27);// ,"+5.5.5.5     \r\n del sms  \r\n\r\nOK\r\n");  from esp
+                    // The text starts on the line after the header, whatever its name and time fields hold.
+                    modemResponse = modemResponse.Substring(modemResponse.IndexOf('\r', INDX_End) + 2);
 
                     INDX = modemResponse.IndexOf('\r');
                     String msg = modemResponse.Substring(0, INDX);
@@ -167,6 +170,8 @@ namespace tools
                 }
                 catch (Exception)
                 {
+                    // The modem no longer answers: run creates it again after a pause.
+                    DeleteModem();
                     continue;
                 }
 
