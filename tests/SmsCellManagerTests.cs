@@ -118,6 +118,8 @@ namespace tools.Tests
             using (Phone b = new Phone(port, "222"))
             {
                 Assert.True(Wait.Until(() => Connected(manager, "221") && Connected(manager, "222")));
+                // A frame short of its fields is passed over.
+                a.Send("IMEI");
                 // The first write ends inside the two bytes of 'ñ'.
                 a.Send("DATA|5553334444|mañana sí", 20);
                 b.Send("DATA|5556667777|precio 10|20");
@@ -156,6 +158,20 @@ namespace tools.Tests
                 phone.ReadFrame();
                 phone.Sent("OK");
                 Assert.Null(unanswered.Result);
+            }
+            manager.Stop();
+        }
+
+        [Fact]
+        public void Keepalive_after_forty_quiet_seconds_is_a_frame()
+        {
+            int port;
+            SmsCellManager manager = Started(out port);
+            using (Phone phone = new Phone(port, "551"))
+            {
+                Assert.True(Wait.Until(() => Connected(manager, "551")));
+                Thread.Sleep(40000);
+                Assert.Equal("hola", phone.ReadFrame());
             }
             manager.Stop();
         }

@@ -307,7 +307,7 @@ namespace tools
                             {
                                 String []data4check = stringBuilder.ToString().Split(new char[] { '|' }, 3);
                                     
-                                if (data4check[0]=="IMEI")
+                                if (data4check[0]=="IMEI" && data4check.Length>=2)
                                 {
                                     OnIMEI_received(data4check[1]);
                                 }
@@ -321,7 +321,8 @@ namespace tools
 
                                         if (msg.StartsWith (SmsTxTx_IdentifyMe_REQUEST) )
                                         {
-                                           this.Send ( msg,mobilePhoneNumberSourceOrImei,         100) ;
+                                           // No wait for the SENT answer: only this thread reads it.
+                                           this.Send ( msg,mobilePhoneNumberSourceOrImei,         0) ;
                                         }
                                         else
                                         {
@@ -414,7 +415,8 @@ namespace tools
                     {
                         try
                         {
-                            m_socket.Client.Send(Encoding.UTF8.GetBytes("hola"));
+                            // The two-byte length first, as in every frame to the phone.
+                            m_socket.Client.Send(new byte[] { 0, 4 }.Concat(Encoding.UTF8.GetBytes("hola")).ToArray());
                             this.touchKeepalive_timestamp();
                         
                         }
@@ -520,14 +522,18 @@ namespace tools
 
         public SmsCell.State Cell_getStatus (string imei)
         {
-            if (!m_cellsConnecteds.ContainsKey(imei)) { return SmsCell.State.INITIAL; }
-            return m_cellsConnecteds[imei].GetState();
+            lock (m_cellsConnecteds)
+            {
+                if (!m_cellsConnecteds.ContainsKey(imei)) { return SmsCell.State.INITIAL; }
+                return m_cellsConnecteds[imei].GetState();
+            }
         }
 
 
         public int Cell_sendBroadcastSMS (string target, string message)
         {
             int enviados = 0;
+            lock (m_cellsConnecteds)
             foreach (SmsCell sc in m_cellsConnecteds.Values)
             {
                 if (sc.GetState() == SmsCell.State.CONNECTED)
@@ -544,9 +550,9 @@ namespace tools
         public Boolean Cell_sendSMS (string imei, string target, string message, int timeoutMilisegundos = 0 )
         {
             SmsCell sc = null;
-            if (m_cellsConnecteds.ContainsKey(imei))
+            lock (m_cellsConnecteds) { if (m_cellsConnecteds.ContainsKey(imei)) { sc = m_cellsConnecteds[imei]; } }
+            if (sc != null)
             {
-                sc = m_cellsConnecteds[imei];
                 if (sc.GetState() == SmsCell.State.CONNECTED)
                 {
                     return sc.Send(message, target, timeoutMilisegundos);
@@ -680,6 +686,8 @@ namespace tools
             try
             {
                 m_status_descrip = "Iniciando tarea...";
+                // After a Stop the thread has ended and cannot start again: a new one listens.
+                if (m_listenThread.ThreadState == ThreadState.Stopped) m_listenThread = new Thread(new ParameterizedThreadStart(SmsCellManager.ListenForClients));
                 m_listenThread.Start(this);
             }
             catch (Exception)
