@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using AMI;
@@ -117,6 +119,20 @@ namespace tools.Tests
                 Assert.Null(ExtensionTable.Get(301));
                 DisposeInTime(console);
             }
+        }
+
+        [Fact]
+        public void Receive_ends_at_the_receive_timeout()
+        {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            ClientTcp client = new ClientTcp(new ClientTcp.Configuration { ServerPort = ((IPEndPoint)silent.LocalEndpoint).Port, rxTimeout = 1000 });
+            client.Reconnect();
+            Assert.True(client.IsOK());
+            Assert.True(Task.Run(() => client.Receive()).Wait(5000));
+            Assert.False(client.IsOK());
+            client.CloseSocket();
+            silent.Stop();
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace tools
         }
 
         /// <summary>
-        /// Drops the old socket and builds fresh events before connecting again. connection_problem
+        /// Drops the old socket and clears the events before connecting again. connection_problem
         /// stays true unless ConnectCallback completes the connection, so a failed reconnect is
         /// reported by IsOK.
         /// </summary>
@@ -90,9 +90,9 @@ namespace tools
             }
 
             this.client = null;
-            this.connectDone = new ManualResetEvent(false);
-            this.sendDone = new ManualResetEvent(false);
-            this.receiveDone = new ManualResetEvent(false);
+            this.connectDone.Reset();
+            this.sendDone.Reset();
+            this.receiveDone.Reset();
             this.data_stream = String.Empty;
             this.data_bytes = null;
             this.Connect();
@@ -116,12 +116,12 @@ namespace tools
         {
             try
             {
-                // Throws when client is null (before the first Connect) or already closed. The
-                // exception is swallowed on purpose so that closing twice does no harm.
+                // Throws when client is null (before the first Connect), not connected or already
+                // closed. The exception is swallowed on purpose so that closing twice does no harm.
                 this.client.Shutdown(SocketShutdown.Both);
-                this.client.Close();
             }
             catch (Exception) { }
+            try { this.client.Close(); } catch (Exception) { }
         }
 
         /// <summary>
@@ -188,9 +188,11 @@ namespace tools
             // Receive the response from the remote device.
             this.receiveDone.Reset();
             this.client.BeginReceive(this.state.buffer, 0, StateObject.BufferSize, 0,
-                new AsyncCallback(this.ReceiveCallback), this);
+                new AsyncCallback(this.ReceiveCallback), this.client);
             this.receiving = true;
-            this.receiveDone.WaitOne();
+            // A configured receive timeout ends the wait and counts as a receive problem.
+            if (!this.receiveDone.WaitOne(this.m_cfg.rxTimeout != 0 ? this.m_cfg.rxTimeout : Timeout.Infinite))
+                lock (this) { this.rx_problems = true; }
             this.receiving = false;
 
             // After a failed or zero-byte read, this returns the text of the previous successful
@@ -200,10 +202,13 @@ namespace tools
 
         private void ReceiveCallback(IAsyncResult ar)
         {
+            // A receive begun on a socket that Reconnect has since replaced is not this connection's.
+            Socket socket = (Socket)ar.AsyncState;
+            if (socket != this.client) return;
             try
             {
                 // Read data from the remote device.
-                int bytesRead = this.client.EndReceive(ar);
+                int bytesRead = socket.EndReceive(ar);
 
                 // Zero bytes means the peer closed the connection. It is reported as a receive
                 // problem rather than as an empty message.
@@ -244,9 +249,10 @@ namespace tools
             // Receive the response from the remote device.
             this.receiveDone.Reset();
             this.client.BeginReceive(this.state.buffer, 0, StateObject.BufferSize, 0,
-                new AsyncCallback(this.ReceiveDataCallback), this);
+                new AsyncCallback(this.ReceiveDataCallback), this.client);
             this.receiving = true;
-            this.receiveDone.WaitOne();
+            if (!this.receiveDone.WaitOne(this.m_cfg.rxTimeout != 0 ? this.m_cfg.rxTimeout : Timeout.Infinite))
+                lock (this) { this.rx_problems = true; }
             this.receiving = false;
 
             return data_bytes;
@@ -254,10 +260,12 @@ namespace tools
 
         private void ReceiveDataCallback(IAsyncResult ar)
         {
+            Socket socket = (Socket)ar.AsyncState;
+            if (socket != this.client) return;
             try
             {
                 // Read data from the remote device.
-                int bytesRead = this.client.EndReceive(ar);
+                int bytesRead = socket.EndReceive(ar);
 
                 if (bytesRead > 0)
                 {

@@ -38,7 +38,13 @@ namespace tools
 
                 if (secondOfTheDay >= m_secondOfTheDay && secondOfTheDay <= m_secondOfTheDay + 60)
                 {   // dentro de la ventana de ejecución
-                    m_executingTheTask = true; // evita el abort durante la ejecución de la task por diseño del framework
+                    // stop() decides under the same lock whether to abort, so a task that has begun
+                    // is never aborted and none begins after a stop.
+                    lock (this)
+                    {
+                        if (!m_continue) break;
+                        m_executingTheTask = true; // evita el abort durante la ejecución de la task por diseño del framework
+                    }
                     m_task(m_taskArg);
                     m_executingTheTask = false;
                     
@@ -94,6 +100,7 @@ namespace tools
             m_continue = false;
             try
             {
+                lock (this)
                 if (m_executingTheTask == false)
                 {
                     m_thread.Abort();

@@ -84,6 +84,10 @@ namespace tools.TelbeRen
                             // from inside the handler does not touch this list entry again.
                             lock(this)
                             {
+                                // Another thread may have cancelled it or put an earlier one first
+                                // since it was read: then the head is read again.
+                                if(this.Count == 0 || this[0] != tmr)
+                                    continue;
                                 // Quita el TMR de la lista y lo pasa a no expirable
                                 tmr.m_list = null;
                                 RemoveAt(0);
