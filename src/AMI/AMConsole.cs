@@ -1095,8 +1095,9 @@ namespace AMI
                             try
                             {
                                 // Checks up to four numbered Channel/CallerID pairs, from
-                                // Channel1/CallerID1, and stops at the first pair that is missing. A pair whose channel and caller
-                                // ID resolve to different extensions sets both to Idle.
+                                // Channel1/CallerID1, and stops at the first pair that is missing.
+                                // A pair whose channel and caller ID resolve to different
+                                // extensions sets both to Idle.
                                 for (int i = 1; i <= 4; ++i)
                                 {
                                     if (ev["Channel" + i] == null || ev["CallerID" + i] == null)

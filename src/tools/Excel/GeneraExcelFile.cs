@@ -366,7 +366,7 @@ namespace tools.Excel
         /// <summary>
         /// Builds the file during construction: the output goes to the temp folder with the same
         /// name as the template, so the template name must be a bare file name for
-        /// Path.GetTempPath() + templateName to be valid.
+        /// Path.GetTempPath() + templateName to be valid. A failed save is logged and thrown.
         /// </summary>
         public GeneraExcelFile(DataSet m_ds, string templateName, string pSheetName = "Hoja1")
         {
