@@ -468,7 +468,7 @@ namespace AMI
 
                             if (p.IsOK) { 
                                 String msg = "Action: ExtensionState\r\n" +
-                                   "Exten: " + p.@extension + "\r\n\r\n";
+                                   "Exten: " + p.extension + "\r\n\r\n";
                                 m_sout.Add(msg);
                             }
                         }

@@ -122,7 +122,7 @@ namespace tools
                 // Any type not in the table, such as long? or an enum, is sent as String.
                 if (m_csharp2dbType.ContainsKey(t))
                 {
-                    return ((Dictionary<Type, DbType>)m_csharp2dbType)[t];
+                    return m_csharp2dbType[t];
                 }
                 return DbType.String;
             }
@@ -131,7 +131,7 @@ namespace tools
                 // An unknown DbType falls back to string.
                 if (m_dbType2csharp.ContainsKey(t))
                 {
-                    return ((Dictionary<DbType, Type>)m_dbType2csharp)[t];
+                    return m_dbType2csharp[t];
                 }
                 return typeof(string);
             }
@@ -295,7 +295,7 @@ namespace tools
                             else
                             {
                                 DbType sqlType = GetSQLTypeFrom(p.PropertyType);
-                                object o = (object)p.GetValue(this, null);
+                                object o = p.GetValue(this, null);
                                 if (o != null)
                                 {
                                     if (p.PropertyType.Name.Equals("TimeSpan"))
@@ -410,7 +410,7 @@ namespace tools
                             }
 
                             DbType sqlType = GetSQLTypeFrom(p.PropertyType);
-                            object o = (object)p.GetValue(this, null);
+                            object o = p.GetValue(this, null);
                             cmd.Parameters.Add(cn.Create_DbParam("@" + p.Name, sqlType, o));
                             c++;
                         }
@@ -531,7 +531,7 @@ namespace tools
                         }
                         else
                         {
-                            object o = (object)p.GetValue(this, null);
+                            object o = p.GetValue(this, null);
                             // Null properties are left out of SET and so keep their stored value.
                             if (o != null)
                             {
@@ -584,7 +584,7 @@ namespace tools
                             try
                             {
                                 DbType sqlType = GetSQLTypeFrom(p.PropertyType);
-                                object o = (object)p.GetValue(this, null);
+                                object o = p.GetValue(this, null);
                                 if (o == null){c++;continue;}
                                 else
                                 {
@@ -664,7 +664,7 @@ namespace tools
                         {
                             if (!__m_isKey[c]) {c++;continue;}
                             DbType sqlType = GetSQLTypeFrom(p.PropertyType);
-                            object o = (object)p.GetValue(this, null);
+                            object o = p.GetValue(this, null);
                             cmd.Parameters.Add(cn.Create_DbParam("@"+p.Name, sqlType, o));
                             c++;
                         }

@@ -93,7 +93,7 @@ namespace tools
                     {
                         if (m_emailBox.Count > 0)
                         {
-                            email = (email)m_emailBox[0];
+                            email = m_emailBox[0];
                             m_emailBox.RemoveAt(0);
                         }
                     }
