@@ -545,7 +545,6 @@ namespace AMI
                     {
                         m_sout.Add(sb.ToString());
                     }
-                    sb = null;
                 }
               
                 return true;

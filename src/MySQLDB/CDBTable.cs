@@ -212,10 +212,8 @@ namespace MySQLDB {
                             i++;
                             continue;
                         }                            
-                        MySqlDbType type = MySqlDbType.VarChar;
-                        object value = "";
-                        type = GetMySQLTypeFrom(_pi.PropertyType);
-                        value = _pi.GetValue(this, null);
+                        MySqlDbType type = GetMySQLTypeFrom(_pi.PropertyType);
+                        object value = _pi.GetValue(this, null);
                         command.Parameters.Add("@" + _pi.Name, type).Value = value;                        
                         i++;
                     }
@@ -262,10 +260,8 @@ namespace MySQLDB {
                     foreach (System.Reflection.PropertyInfo _pi in __m_pi) {                        
                         if (!__m_isKey[i]) i++;
                         else {
-                            MySqlDbType type = MySqlDbType.VarChar;
-                            object value = "";
-                            type = GetMySQLTypeFrom(_pi.PropertyType);
-                            value = _pi.GetValue(this, null);
+                            MySqlDbType type = GetMySQLTypeFrom(_pi.PropertyType);
+                            object value = _pi.GetValue(this, null);
                             command.Parameters.Add("@" + _pi.Name, type).Value = value;
                             i++;
                         }
@@ -346,8 +342,7 @@ namespace MySQLDB {
                         } else if (!__m_isKey[i] && _pi.GetValue(this, null)==null) { i++; continue; }
 
                         try {
-                            MySqlDbType type = MySqlDbType.VarChar;
-                            type = GetMySQLTypeFrom(_pi.PropertyType);
+                            MySqlDbType type = GetMySQLTypeFrom(_pi.PropertyType);
                             if (_pi.PropertyType.Name.Equals("bool") || _pi.PropertyType.Name.Equals("Boolean")) {
                                 bool _bi = (bool)_pi.GetValue(this, null);
                                 // Booleans are sent as 1/0 to match the Byte column type.
@@ -369,7 +364,6 @@ namespace MySQLDB {
         }
         public bool Delete() {
             bool ret = false;
-            string sql = "";
             string keys = "";
             int i = 0,j=0;
             foreach (System.Reflection.PropertyInfo _pi in __m_pi) {//set keys
@@ -380,17 +374,15 @@ namespace MySQLDB {
                     i++; j++;
                 } else i++;
             }
-            sql = "DELETE FROM " + TableName + " WHERE " + keys;
+            string sql = "DELETE FROM " + TableName + " WHERE " + keys;
             using (MySqlDB db = new MySqlDB()) {
                 try {
                     MySqlCommand command = new MySqlCommand(sql, db.Connection);
                     i = 0;
                     foreach (System.Reflection.PropertyInfo _pi in __m_pi) {
                         if (!__m_isKey[i]) { i++; } else {
-                            MySqlDbType type = MySqlDbType.VarChar;
-                            object value = "";
-                            type = GetMySQLTypeFrom(_pi.PropertyType);
-                            value = _pi.GetValue(this, null);
+                            MySqlDbType type = GetMySQLTypeFrom(_pi.PropertyType);
+                            object value = _pi.GetValue(this, null);
                             command.Parameters.Add("@" + _pi.Name, type).Value = value;
                             i++;
                         }

@@ -171,9 +171,8 @@ namespace tools
             /// </summary>
             public void SetPrimaryKey(params string[] keys)
             {
-                int c;
                 int found = keys.Length;
-                c = 0;
+                int c = 0;
                 foreach (PropertyInfo p in __m_pi)
                 {
                     this.__m_isKey[c] = false;

@@ -144,8 +144,7 @@ namespace tools
                 try
                 {
 
-                    String modemResponse;
-                    modemResponse = m_modem.SendATCommand("AT+CMGL=\"ALL\"", 0) ;
+                    String modemResponse = m_modem.SendATCommand("AT+CMGL=\"ALL\"", 0) ;
 
                     GetAllSMSFromModemResponseAndEnqueueIts(modemResponse, rxlist);
 

@@ -82,8 +82,7 @@ namespace tools.Excel
             Cell refCell = new Cell();
             refCell.CellReference = cellName;
 
-            string sType;
-            sType = cellValue.GetType().ToString();
+            string sType = cellValue.GetType().ToString();
             switch (sType)
             {
                 case "System.Int32":
@@ -113,19 +112,15 @@ namespace tools.Excel
                 // Dates are stored as a day serial number with style index 1, so the template's
                 // cell format 1 decides how they show.
                 case "System.DateTime":
-                    DateTime _d;
-                    _d = new DateTime(1900, 1, 1);
-                    TimeSpan t;
-                    t = ((DateTime)cellValue).Subtract(_d);
-                    int dd;
+                    DateTime _d = new DateTime(1900, 1, 1);
+                    TimeSpan t = ((DateTime)cellValue).Subtract(_d);
                     // The +2 turns days since 1 Jan 1900 into the spreadsheet serial: one because
                     // day 1 is 1 Jan 1900, and one for the fake 29 Feb 1900 in that serial scheme.
                     // Example: 1 Mar 1900 is 59 days after the base, giving serial 61. The (int)
                     // cast drops the time of day.
-                    dd = (int)t.TotalDays + 2;
+                    int dd = (int)t.TotalDays + 2;
                     refCell.CellValue = new CellValue(dd.ToString());
-                    OpenXmlAttribute attrib;
-                    attrib = new OpenXmlAttribute();
+                    OpenXmlAttribute attrib = new OpenXmlAttribute();
                     attrib.LocalName = "s";
                     attrib.Value = "1";
                     refCell.SetAttribute(attrib);
@@ -144,8 +139,7 @@ namespace tools.Excel
 
         private void SetCellValue(ExcelRW excelDoc, string cellName, object cellValue)
         {
-            string sType;
-            sType = cellValue.GetType().ToString();
+            string sType = cellValue.GetType().ToString();
             if (sType == "System.DateTime")
             {
                 excelDoc.SetCellDate(cellName, (DateTime)cellValue);
@@ -222,16 +216,13 @@ namespace tools.Excel
 
                 using (DBConnection conn = new DBConnection())
                 {
-                    DbCommand oCmd;
-                    oCmd = conn.Create_DbCommand(m_sqlSentence);
+                    DbCommand oCmd = conn.Create_DbCommand(m_sqlSentence);
                     // This value is in seconds, not milliseconds, so the query may run for a very
                     // long time before it times out.
                     oCmd.CommandTimeout = 300000;//Number of seconds in which SQL will timeout
 
                     conn.Connection.Open();
-                    DbDataReader reader = null;
-
-                    reader = oCmd.ExecuteReader();
+                    DbDataReader reader = oCmd.ExecuteReader();
                     if (reader != null)
                     {
                         // Always true at this point; the header row takes row 1 and data starts at

@@ -56,9 +56,7 @@ namespace tools.dhtmlx
 
                 using (DBConnection con = new DBConnection())
                 {
-                    System.Data.Common.DbDataReader oMR;
-
-                    oMR = con.Query(m_sqlSentence);
+                    System.Data.Common.DbDataReader oMR = con.Query(m_sqlSentence);
 
                     try
                     {
