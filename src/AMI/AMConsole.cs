@@ -1101,12 +1101,12 @@ namespace AMI
                                 {
                                     if (ev["Channel" + i] == null || ev["CallerID" + i] == null)
                                         break;
-                                    long z = AMEvent.GetExtension((string)ev["Channel" + i]);
-                                    long y = AMEvent.GetExtension((string)ev["CallerID" + i]);
-                                    if (z != y)
+                                    long channelExtension = AMEvent.GetExtension((string)ev["Channel" + i]);
+                                    long callerIdExtension = AMEvent.GetExtension((string)ev["CallerID" + i]);
+                                    if (channelExtension != callerIdExtension)
                                     {
-                                        Extension e1 = ExtensionTable.Get(z);
-                                        Extension e2 = ExtensionTable.Get(y);
+                                        Extension e1 = ExtensionTable.Get(channelExtension);
+                                        Extension e2 = ExtensionTable.Get(callerIdExtension);
 
                                        
                                         if (e1 != null)
@@ -1191,9 +1191,9 @@ namespace AMI
                         String[] values = element.Split(':');
                         if (values.Length == 2)
                         {
-                            String betw = values[0].Trim();
+                            String key = values[0].Trim();
                             String data = values[1].Trim();
-                            AMPdu[betw] = data;
+                            AMPdu[key] = data;
                         }
 
                     }

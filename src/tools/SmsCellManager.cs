@@ -462,7 +462,7 @@ namespace tools
                         if (timeoutMilisegundos > 0)
                         {
                             m_sendState = SendState.enviando;
-                            for (int i = timeoutMilisegundos; i > 0; i -= 100)
+                            for (int i = timeoutMilisegundos; i > 0; i -= SmsCell_runThread_minCycleTime)
                             {
                                 try { System.Threading.Thread.Sleep(SmsCell_runThread_minCycleTime); }
                                 catch (Exception) { }
