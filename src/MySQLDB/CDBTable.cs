@@ -91,16 +91,16 @@ namespace MySQLDB {
         public CDBTable() {
             // The lock keeps another thread from seeing a half-filled array.
             lock (typeof(CDBTable)) CreateListTypes();
-            System.Reflection.PropertyInfo[] _l_pi = GetType().GetProperties();
-            System.Reflection.PropertyInfo[] __l_pi = typeof(CDBTable).GetProperties();
+            System.Reflection.PropertyInfo[] properties = GetType().GetProperties();
+            System.Reflection.PropertyInfo[] baseProperties = typeof(CDBTable).GetProperties();
             // This size assumes every base property appears once in the derived list. For example,
             // 6 properties in total minus 1 base property leaves 5 columns.
-            __m_pi = new System.Reflection.PropertyInfo[_l_pi.Length - __l_pi.Length];
+            __m_pi = new System.Reflection.PropertyInfo[properties.Length - baseProperties.Length];
             int i = 0;
-            foreach (System.Reflection.PropertyInfo _pi in _l_pi) {
+            foreach (System.Reflection.PropertyInfo _pi in properties) {
                 bool found = true;
-                foreach (System.Reflection.PropertyInfo _pi2 in __l_pi) {
-                    if (_pi2.Name.Equals(_pi.Name)) {
+                foreach (System.Reflection.PropertyInfo baseProperty in baseProperties) {
+                    if (baseProperty.Name.Equals(_pi.Name)) {
                         found = false;
                         break;
                     }
@@ -221,16 +221,16 @@ namespace MySQLDB {
                     // Succeeds only when exactly one row was inserted. Errors are logged, not
                     // thrown.
                     if (command.ExecuteNonQuery() == 1) ret = true;
-                    long nextID = command.LastInsertedId;
+                    long insertedId = command.LastInsertedId;
                     i = 0;
                     foreach (System.Reflection.PropertyInfo _pi in __m_pi) {
                         if (ret && __m_isAutoIncrement[i]) {
                             try {
                                 // Writes the id the server gave this row back into the object. The
                                 // property is tried as long first, then as int for Int32 properties.
-                                _pi.SetValue(this, nextID, null);
+                                _pi.SetValue(this, insertedId, null);
                             } catch (Exception) {
-                                _pi.SetValue(this, (int)nextID, null);//int
+                                _pi.SetValue(this, (int)insertedId, null);//int
                             }
                         }
                         i++;
@@ -303,27 +303,27 @@ namespace MySQLDB {
             string sets = "";
             string keys = "";
             int i = 0;
-            bool first1 = true, first2 = true, worked;
+            bool firstKey = true, firstSet = true, inSet;
             // Keys go into WHERE and never into SET. Auto-increment columns are never updated.
             // Unset DateTimes and null values are left out of SET, so those columns keep their
             // stored values.
             foreach (System.Reflection.PropertyInfo _pi in __m_pi) {//set keys
                 if (__m_isKey[i]) {
-                    if (first1) { keys = _pi.Name + " = @" + _pi.Name; first1 = false; } else { keys += " AND " + _pi.Name + " = @" + _pi.Name; }
+                    if (firstKey) { keys = _pi.Name + " = @" + _pi.Name; firstKey = false; } else { keys += " AND " + _pi.Name + " = @" + _pi.Name; }
                     i++;
                 } else if (__m_isAutoIncrement[i]) i++;
                 else {
-                    worked = true;
+                    inSet = true;
                     if (_pi.PropertyType == typeof(System.DateTime)) {
                         if (((System.DateTime)_pi.GetValue(this, null)).Year == 1) { 
-                            worked=false; 
+                            inSet=false; 
                         }
                         
                     }else if (_pi.GetValue(this, null) == null) 
-                        worked = false;
+                        inSet = false;
 
-                    if(worked) { 
-                        if (first2) { sets = sets + _pi.Name + " = @" + _pi.Name; first2 = false; } else { sets = sets + "," + _pi.Name + " = @" + _pi.Name; }
+                    if(inSet) { 
+                        if (firstSet) { sets = sets + _pi.Name + " = @" + _pi.Name; firstSet = false; } else { sets = sets + "," + _pi.Name + " = @" + _pi.Name; }
                     }
                     i++;
                 }

@@ -213,8 +213,8 @@ namespace tools
                 StringBuilder retValue = new StringBuilder();
                 bool comma = true;
                 bool mySql = dbProviderName == DBConnection.ProviderName.MySql;
-                string arroba = addArroba ? "@" : (mySql ? "`" : "[");
-                string cxarroba = addArroba ? "" : (mySql ? "`" : "]");
+                string prefix = addArroba ? "@" : (mySql ? "`" : "[");
+                string suffix = addArroba ? "" : (mySql ? "`" : "]");
                 int c = 0;
                 foreach (PropertyInfo p in __m_pi)
                 {
@@ -232,11 +232,11 @@ namespace tools
                         if (comma)
                         {
                             comma = false;
-                            retValue.Append(arroba + p.Name + cxarroba);
+                            retValue.Append(prefix + p.Name + suffix);
                         }
                         else
                         {
-                            retValue.Append("," + arroba + p.Name + cxarroba);
+                            retValue.Append("," + prefix + p.Name + suffix);
                         }
                     }
                 }
@@ -369,7 +369,7 @@ namespace tools
                 bool retValue = false;
                 int c = 0;
                 bool primerapasada = true;
-                string comma = string.Empty;
+                string where = string.Empty;
 
                 foreach (PropertyInfo p in __m_pi)
                 {
@@ -380,11 +380,11 @@ namespace tools
                         if (primerapasada)
                         {
                             primerapasada = false;
-                            comma = p.Name + " = @" + p.Name;
+                            where = p.Name + " = @" + p.Name;
                         }
                         else
                         {
-                            comma = comma + " AND " + p.Name + " = @" + p.Name;
+                            where = where + " AND " + p.Name + " = @" + p.Name;
                         }
                         c++;
                     }else
@@ -392,7 +392,7 @@ namespace tools
                         c++;
                     }
                 }
-                string sql = "SELECT * FROM " + TableName + " WHERE " + comma;
+                string sql = "SELECT * FROM " + TableName + " WHERE " + where;
                 using (DBConnection cn = new DBConnection(this.dbProviderName, this.dbConnectionString))
                 {
                     // Agregar los parametros de la WHERE clausure
@@ -485,14 +485,14 @@ namespace tools
                 // Swaps in a temporary key set for one read, then puts back the earlier flags even
                 // if Read throws. If SetPrimaryKey throws on a bad name, the flags it has already
                 // rewritten stay in place.
-                bool[] b = (bool[])__m_isKey.Clone();
+                bool[] savedKeys = (bool[])__m_isKey.Clone();
                 SetPrimaryKey(keys);
                 try
                 {
                     retvalue = Read();
                 }
                 catch (Exception e) { }
-                __m_isKey = b;
+                __m_isKey = savedKeys;
                 
                 return retvalue;
             }
@@ -633,7 +633,7 @@ namespace tools
                 bool retValue = false;
                 string where = "";
                 int c = 0;
-                int pp = 0;
+                int keyCount = 0;
 
                 foreach (PropertyInfo p in __m_pi)
                 {
@@ -641,7 +641,7 @@ namespace tools
                     // fails and false is returned.
                     if (__m_isKey[c])
                     {
-                        if (pp == 0)
+                        if (keyCount == 0)
                         {
                             where = p.Name + " = @" + p.Name;
                         }
@@ -649,7 +649,7 @@ namespace tools
                         {
                             where = where + " AND " + p.Name + " = @" + p.Name;
                         }
-                        c++;pp++;
+                        c++;keyCount++;
                     }else{c++;}
                 }
                 string sql = "DELETE FROM " + TableName + " WHERE " + where;

@@ -44,7 +44,7 @@ namespace tools
         public static void ExecuteSQLSentencesFromFile(String m_fileName)
         {
 
-            DBConnection m_DBConection = new DBConnection();
+            DBConnection connection = new DBConnection();
 
             StreamReader file = null;
 
@@ -110,7 +110,7 @@ namespace tools
                 try
                 {
                     System.Threading.Thread.Sleep(100);
-                    if (m_DBConection.ExecuteNonQuery(sentenceFlat) == -1)
+                    if (connection.ExecuteNonQuery(sentenceFlat) == -1)
                     {
                       
                         Syslog.Syslog.Send(Facility.Kernel, Level.Information, "sql: error ejecutanto " + sentenceFlat);

@@ -430,7 +430,7 @@ namespace tools.Excel
                     }
                     sheetData.Append(currentRow);
 
-                    foreach (DataRow reader in m_ds.Tables[0].Rows)
+                    foreach (DataRow dataRow in m_ds.Tables[0].Rows)
                     {
                         // Data...
                         rowCounter++;
@@ -440,14 +440,14 @@ namespace tools.Excel
                             try
                             {
                                 cellReferenceColumn = GetColumnNameForExcel(fieldIndex) + rowCounter;
-                                string type = reader[fieldIndex].GetType().Name;
+                                string type = dataRow[fieldIndex].GetType().Name;
                                 if (type == "DateTime")
                                 {
-                                    AddCell(currentRow, cellReferenceColumn, reader[fieldIndex].ToString());
+                                    AddCell(currentRow, cellReferenceColumn, dataRow[fieldIndex].ToString());
                                 }
                                 else
                                 {
-                                    AddCell(currentRow, cellReferenceColumn, reader[fieldIndex]);
+                                    AddCell(currentRow, cellReferenceColumn, dataRow[fieldIndex]);
                                 }
                             }
                             catch (Exception err)
